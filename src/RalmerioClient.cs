@@ -119,7 +119,7 @@ sealed partial class Window : Form {
         jobFrames.Tick += delegate {
             if (Interlocked.Exchange(ref jobsDirty, 0) != 0) RenderDirtyJobs();
             if (pages[1].Visible && summaryDelay.ElapsedMilliseconds >= 1000) UpdateTransferSummary();
-            FlushReports();
+            FlushReportOutboxIfIdleAsync();
         };
         jobFrames.Start();
         BuildSpace(); BuildJobs(); BuildSettings(); ApplyAuth(auth); Switch(0);
@@ -128,7 +128,7 @@ sealed partial class Window : Form {
         SystemEvents.PowerModeChanged += PowerChanged;
         Activated += delegate { if (pages[1].Visible) RenderDirtyJobs(); };
         Shown += delegate { if (!demo) { LoadPreferences(); AnnouncementService.ShowOnOpen(this, token, () => token != "" && !locked && !clock.Due); if (token != "") LoadSpace("", 1); } };
-        FormClosing += delegate(object s, FormClosingEventArgs e) { if (!allowClose && !demo) { e.Cancel = true; BeginShutdown(); } };
+        FormClosing += delegate(object s, FormClosingEventArgs e) { if (!allowClose && !demo) { e.Cancel = true; AppClosing(s, e); } };
         FormClosed += delegate { CancelOperations(); lifetime.Cancel(); if (persistence != null) persistence.Dispose(); deadlineTimer.Dispose(); migrationTimer.Dispose(); jobFrames.Dispose(); treeFrames.Dispose(); capacityTip.Dispose(); SystemEvents.PowerModeChanged -= PowerChanged; token = ""; };
     }
     static void Put(Control p, Control c, int x, int y, int w, int h) { c.SetBounds(x, y, w, h); p.Controls.Add(c); }

@@ -89,33 +89,6 @@ partial class Window {
         lock (job) { job.State = token.IsCancellationRequested ? (!queueToken.IsCancellationRequested && job.RetryRequested && !job.Removed ? "等待中" : "已暂停") : "失败"; job.Error = error.Message; }
         if (job.State == "失败") ReportFailure(job, key, token);
     }
-    async void FlushReports() {
-        if (closing) return;
-        if (!reporting) { reporting = true; try { if (reportOutbox.Flush(token)) JobsChanged(false); } finally { reporting = false; UpdateTransferSummary(); } }
-    }
-
-    async System.Threading.Tasks.Task TryFinalReportSync(string key, int epoch) {
-        if (closing) return;
-        if (reporting) return;
-        reporting = true;
-        UpdateTransferSummary();
-        await SyncReportsAsync(key, epoch, token, true);
-    }
-
-    async System.Threading.Tasks.Task SyncReportsAsync(string key, int epoch, System.Threading.CancellationToken cancel, bool waitForOtherSync) {
-        if (waitForOtherSync) {
-            bool ended = false;
-            try {
-                if (reportOutbox.FlushPending(cancel)) ended = true;
-            } finally {
-                reporting = false;
-                UpdateTransferSummary();
-                if (ended) EndLockedSession(epoch);
-            }
-            return;
-        }
-        FlushReports();
-    }
     void ReportFailure(QueueJob job, string key, System.Threading.CancellationToken token) {
         if (string.IsNullOrEmpty(job.Receipt) || token.IsCancellationRequested) return;
         try { Cloud.Api("card.report", Cloud.Body(new object[] { "receipt_id", job.Receipt, "state", "failed", "bytes", Math.Min(job.Size, Math.Max(0L, job.Received)) }), key, token, null); } catch {}
@@ -193,23 +166,13 @@ partial class Window {
         while (cacheOrder.Count > 384) { QueueJob remove = cacheOrder.Dequeue(); rowCache.Remove(remove); }
         return item;
     }
-    void RenderJobs() {
-        if (closing || IsDisposed) return;
-        if (sourceDirectory != null) { RebuildDirectoryView(); return; }
-        if (visibleQueueVersion != queue.Version) {
-            int version;
-            ApplyJobView(queue.Snapshot(out version), version);
-        } else RenderDirtyJobs();
-        UpdateJobActions();
-    }
-
     void ApplyJobView(QueueJob[] snapshot, int version) {
         renderingJobs = true;
         try {
             visibleJobs = snapshot; visibleQueueVersion = version;
             rowIndices.Clear();
             for (int i = 0; i < snapshot.Length; i++) rowIndices[snapshot[i]] = i;
-            rowCache.Clear(); cacheOrder.Clear(); jobs.VirtualListSize = snapshot.Length;
+            jobs.VirtualListSize = snapshot.Length; rowCache.Clear(); cacheOrder.Clear();
         } finally { renderingJobs = false; }
         jobs.Invalidate(); UpdateJobActions();
         if (pages[1].Visible) UpdateTransferSummary();
@@ -233,25 +196,6 @@ partial class Window {
         filterGeneration++;
         visibleQueueVersion = -1;
         RenderJobs();
-    }
-    async void RebuildDirectoryView() {
-        if (sourceDirectory == null) return;
-        int generation = ++filterGeneration, version = queue.Version, enabled = maxParallelFiles;
-        string directory = sourceDirectory;
-        var sourceJobs = queue.Snapshot();
-        filterLoading = true; UpdateQueueActionState();
-        ApplyJobView(new QueueJob[0], -1);
-        visibleQueueVersion = version;
-        var progress = new Progress<int>(count => {
-            if (sourceDirectory == directory && filterGeneration == generation) transferSummary.Text = "正在整理当前目录：已处理 " + count.ToLocalizedDecimalString() + "/" + sourceJobs.Length.ToLocalizedDecimalString() + " 项…";
-        });
-        QueueJob[] matched = await System.Threading.Tasks.Task.Run(() => DownloadHierarchy.Filter(sourceJobs, directory, progress));
-        if (closing || sourceDirectory != directory || filterGeneration != generation || queue.Version != version) return;
-        filterLoading = false;
-        var records = new QueueJob[matched.Length + 1];
-        records[0] = SchedulerJob(enabled, sourceJobs.Length);
-        Array.Copy(matched, 0, records, 1, matched.Length);
-        ApplyJobView(records, version);
     }
     QueueJob[] CurrentDirectoryTasks() {
         return sourceDirectory == null || filterLoading || queueLoading || queueLoadFailed || locked ? new QueueJob[0] : DownloadHierarchy.Filter(queue.Snapshot(), sourceDirectory);
@@ -350,42 +294,19 @@ partial class Window {
         lock (job) { job.Generation = Guid.NewGuid().ToString("N"); job.Received = 0; job.Failures = 0; job.State = "等待中"; }
         queue.Ready(job); SaveQueue(); QueueRender(job); StartQueue();
     }
-    async void OpenLocation() {
-        QueueJob job = Selected();
-        if (job == null) return;
-        bool opened = TryShellObject(job.Path, "/select,\"" + job.Path + "\"");
-        if (!opened) opened = TryShellObject(System.IO.Path.GetDirectoryName(job.Path), "");
-        if (!opened) SetStatus("无法打开文件位置：" + job.Path, true);
-    }
     void ShowDetails() {
         QueueJob job = Selected();
         if (job == null) return;
         MessageBox.Show(this, "文件：" + job.Name + "\n状态：" + job.DisplayState + "\n来源：" + DownloadHierarchy.Label(job) + "\n保存位置：" + job.Path + "\n已下载：" + Cloud.Size(Interlocked.Read(ref job.Received)) + "\n" + job.Error + "\nSHA256：" + job.Hash, "任务详情");
     }
-    async void Logout() {
-        if (locked) return;
-        var response = MessageBox.Show(this, "退出登录会停止全部下载，并等待已确认的下载记录同步；下载历史会保留。现在退出吗？", "退出登录", MessageBoxButtons.OKCancel);
-        if (response != System.Windows.Forms.DialogResult.OK) return;
-        cancel.Cancel(); StopLocalWork(); SetLocked(true); SetStatus("正在停止下载并确认下载记录…", false);
-        int epoch = saveEpoch; string key = "";
-        await TryFinalReportSync(key, epoch);
-        if (reportOutbox.Count > 0
-            && MessageBox.Show(this, reportOutbox.Count.ToLocalizedDecimalString() + " 条下载记录尚未确认，可能影响速度记录。仍然退出并保留队列吗？", "退出前确认", MessageBoxButtons.OKCancel) != System.Windows.Forms.DialogResult.OK) {
-            SetLocked(false); UpdateTransferSummary(); SetStatus("已取消退出。", false); return;
-        }
-        EndLockedSession(epoch, false);
-        SetStatus("已退出，下载队列保留。", false);
-    }
     string DefaultFolder() { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"); }
     string LocalPath(string file) { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalneNex", file); }
-    void LoadPreferences() { int revision = preferencesRevision; preferencesTask = RestorePreferencesAsync(revision); }
-    async System.Threading.Tasks.Task RestorePreferencesAsync(int revision) { Window ui = this; var state = await DesktopPreferencesStore.LoadAsync(LocalPath("preferences.json"), DefaultFolder(), maxParallelFiles); if (revision != ui.preferencesRevision || ui.closing || ui.demo) return; ui.applyingPreferences = true; try { ui.saveFolder = state.SaveFolder; ui.maxParallelFiles = Settings.NormalizeWorkers(state.ParallelFiles); } finally { ui.applyingPreferences = false; } }
+    void LoadPreferences() { int revision = preferencesRevision; preferencesTask = ApplyDesktopPreferences(revision); }
     void SavePreferences() {
         if (applyingPreferences || demo) return;
         preferencesRevision++;
         var snapshot = new DesktopPreferencesSnapshot { SaveFolder = saveFolder, ParallelFiles = maxParallelFiles };
-        preferenceSaveTask = SavePreferencesAsync(snapshot);
+        preferenceSaveTask = SaveDesktopPreferences(snapshot);
     }
 
-    async System.Threading.Tasks.Task SavePreferencesAsync(DesktopPreferencesSnapshot snapshot) { Window ui = this; try { await DesktopPreferencesStore.SaveAsync(LocalPath("preferences.json"), snapshot); } catch { await ui.Ui(delegate() { ui.SetStatus("设置记录失败，将在下次完成操作后重试。", false); return null; }); } }
 }

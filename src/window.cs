@@ -38,6 +38,7 @@ sealed partial class Window:Form{
  async void RenderJobs(){
   if(filterLoading){filterAgain=true;return;}
   if(visibleQueueVersion==queue.Version){RenderDirtyJobs();return;}
+  if(sourceDirectory==null){int all;ApplyJobView(queue.Snapshot(out all),all);return;}
   filterLoading=true;filterAgain=false;UpdateJobActions();
   int generation=filterGeneration,epoch=authEpoch;
   string directory=sourceDirectory;
@@ -66,7 +67,7 @@ sealed partial class Window:Form{
   locked=true;Actions();CancelOperations();
   await Task.WhenAll(new Task[]{queueTask,planTask,workTask,queueLoadTask,preferenceSaveTask}.Select(t=>t.ContinueWith(_=>{}))).ConfigureAwait(true);
   if(closing||epoch!=authEpoch)return;
-  await TryFinalReportSync(old,epoch).ConfigureAwait(true);
+  await ReflushReportOutboxAsync(old,epoch).ConfigureAwait(true);
   if(closing||epoch!=authEpoch)return;
   SaveQueue();
   if(persistence!=null){
@@ -79,7 +80,7 @@ sealed partial class Window:Form{
  }
  async Task ApplyDesktopPreferences(int revision){
   try{
-   DesktopPreferencesSnapshot snapshot=await Task.Run(ls).ConfigureAwait(true);
+   DesktopPreferencesSnapshot snapshot=await Task.Run(ReadSavedPreferences).ConfigureAwait(true);
    if(closing||revision!=preferencesRevision)return;
    applyingPreferences=true;
    try{
@@ -97,17 +98,5 @@ sealed partial class Window:Form{
   }catch(Exception ex){
    if(!closing)SetStatus(ex.Message,true);
   }finally{preferenceWrites.Release();}
- }
- async void LoadQueue(string owner,int epoch){
-  QueueRestoreSnapshot snapshot=null;string message="";
-  try{
-   snapshot=await Task.Run(()=>DesktopQueueStore.Load(LocalPath("queue-"+owner+".json")));
-  }catch(Exception ex){message=ex.Message;}
-  if(InvokeRequired){
-   if(closing)return;
-   try{BeginInvoke(new Action(()=>ApplyQueueSnapshot(snapshot,message,epoch)));}catch(ObjectDisposedException){}catch(InvalidOperationException){}
-   return;
-  }
-  ApplyQueueSnapshot(snapshot,message,epoch);
  }
 }

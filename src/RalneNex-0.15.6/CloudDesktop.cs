@@ -12,7 +12,7 @@ using System.Windows.Forms;
 
 internal sealed partial class Window : Form {
     private async void TryPromptLogin() {
-        if (closing || IsDisposed || demo || !promptPending) return;
+        if (closing || IsDisposed || demo || !promptPending || busy || planning || queueRunning || queueLoading) return;
         promptPending = false;
         SaveQueue();
         if (persistence != null) {
@@ -41,7 +41,7 @@ internal sealed partial class Window : Form {
         Task[] background = new[] { queueTask, planTask, workTask, queueLoadTask, preferenceSaveTask };
         Task drained = Task.WhenAll(background.Select(t => t.ContinueWith(_ => { })));
         await Task.WhenAny(drained, Task.Delay(2500));
-        await TryFinalReportSync(key, targetEpoch);
+        await ReflushReportOutboxAsync(key, targetEpoch);
         if (persistence != null) {
             persistence.Request(); Task flushed = persistence.FlushAsync();
             try { Task done = await Task.WhenAny(flushed, Task.Delay(1500)); if (done == flushed) await flushed; }
@@ -51,7 +51,7 @@ internal sealed partial class Window : Form {
         allowClose = true;
         if (!IsDisposed) Close();
     }
-    private async void Work(Action<Dictionary<string, object>> done, Func<CancellationToken, Dictionary<string, object>> fn) {
+    private async void Work(Func<CancellationToken, Dictionary<string, object>> fn, Action<Dictionary<string, object>> done) {
         if (busy || locked || closing) return;
         busy = true;
         var cts = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token); cancel = cts;
@@ -64,7 +64,7 @@ internal sealed partial class Window : Form {
     }
     /* Adds the selected files to the downloader one listing page at a time and then returns control to the UI.
        The plan token must stay the same across pages, so a listing that changes meanwhile is rejected. */
-    private void Planned() {
+    private void AddDownloads() {
         if (!QueueReady() || planning || closing) return;
         List<Dictionary<string, object>> selection = SelectedFiles(); if (selection.Count == 0) return;
         bool single = selection.Count == 1 && !(bool)selection[0]["is_dir"]; string destination;
@@ -107,9 +107,9 @@ internal sealed partial class Window : Form {
         }
         run();
     }
-    private async void Pump() {
+    private async void StartQueue() {
         if (closing || queueLoading || queueLoadFailed || !Ready() || queueRunning || migrationWaiting) return;
-        if (!queue.Any(j => j.State == "等待中" && !j.Removed)) { FlushReports(); return; }
+        if (!queue.Any(j => j.State == "等待中" && !j.Removed)) { FlushReportOutboxIfIdleAsync(); return; }
         string key = token; int epoch = authEpoch;
         int simultaneous = maxParallelFiles;
         queueRunning = true;
@@ -142,6 +142,6 @@ internal sealed partial class Window : Form {
                 if (!locked && !migrationWaiting && queue.Any(j => j.State == "等待中" && !j.Removed)) Post(StartQueue);
             }
         }
-        if (drained && !closing && !locked && epoch == authEpoch) await TryFinalReportSync(key, epoch);
+        if (drained && !closing && !locked && epoch == authEpoch) await ReflushReportOutboxAsync(key, epoch);
     }
 }

@@ -92,7 +92,7 @@ internal static class DesktopQueueChecks {
                 added.Set();
                 Interlocked.Exchange(ref finished, 1);
             });
-            ParallelQueue.Pump(2, CancellationToken.None,
+            ParallelQueue.Pump<QueueJob>(2, CancellationToken.None,
                 (active, busyPaths) => queue.Take(active, busyPaths),
                 job => job.Path,
                 job => {

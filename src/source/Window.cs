@@ -405,7 +405,7 @@ void tick_Tick(object sender, EventArgs e)
 {
     if (Interlocked.Exchange(ref jobsDirty, 0) != 0) RenderDirtyJobs();
     if (pages[1].Visible && summaryDelay.ElapsedMilliseconds >= 1000) UpdateTransferSummary();
-    FlushReports();
+    FlushReportOutboxIfIdleAsync();
 }
 void clock_Tick(object sender, EventArgs e)
 {
@@ -439,7 +439,7 @@ void form_Closing(object s, FormClosingEventArgs e)
     if (!allowClose && !demo)
     {
         e.Cancel = true;
-        BeginShutdown();
+        AppClosing(s, e);
     }
 }
 void closed(object s, FormClosedEventArgs e)
@@ -497,44 +497,7 @@ void LoadQueue()
     filterGeneration++;
     ApplyJobView(new QueueJob[0], -1);
     Actions();
-    queueLoadTask = RestoreQueueAsync(owner, authEpoch, generation);
-}
-async Task RestoreQueueAsync(string owner, int epoch, int generation)
-{
-    DesktopPreferencesSnapshot requested = null;
-    try
-    {
-        Dictionary<string, object> data = await Task.Run(() => DesktopQueueStore.LoadWithPreferences(
-            LocalPath(owner + ".json"), LocalPath(owner + ".json.preferences.json"),
-            LocalPath("preferences.json"), requested = savedPreferences));
-        if (closing || epoch != authEpoch || generation != queueLoadGeneration) return;
-        maxParallelFiles = ServiceProfile.NormalizeParallel(data.ContainsKey("preferences") ? Convert.ToInt32(data["preferences"]) : maxParallelFiles);
-        MigrateFolderIfLocked();
-        AddPreloadedJobs(data["jobs"]);
-        foreach (object raw in Enumerable(data.ContainsKey("reports") ? data["reports"] : null))
-        {
-            var report = DesktopReportOutbox.ParseQueued(raw);
-            if (report != null) reportOutbox.Add(report); else MarkDirty();
-        }
-    }
-    catch
-    {
-        if (closing || epoch != authEpoch || generation != queueLoadGeneration) return;
-        queueLoadFailed = true;
-        SetStatus("下载队列暂时无法读取，新任务保留在当前账号界面；重新登录后仍会继续保存。", true);
-    }
-    finally
-    {
-        if (!closing && epoch == authEpoch && generation == queueLoadGeneration)
-        {
-            queueLoading = false;
-            RenderJobs();
-            Actions();
-            // This initial startup save uses persisted preferences; the user's
-            // newer setting remains pending unless the queue session is confirmed.
-            if (queueLoadFailed && requested != null && savedPreferences == requested) MarkClean(requested.Version);
-        }
-    }
+    queueLoadTask = LoadQueueAsync(owner, authEpoch, generation);
 }
 public void Preview()
 {

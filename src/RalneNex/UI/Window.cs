@@ -52,7 +52,7 @@ internal sealed partial class Window : Form {
 		resume = Button(panel, "继续", 82, 90, 60, ContinueSelected, false);
 		retry = Button(panel, "重试", 148, 90, 60, RetrySelected, false);
 		restart = Button(panel, "重新下载", 214, 90, 83, RestartSelected, false);
-		open = Button(panel, "打开位置", 303, 90, 83, OpenLocation, false);
+		open = Button(panel, "打开位置", 303, 90, 83, OpenItemLocation, false);
 		details = Button(panel, "详情", 392, 90, 60, ShowDetails, false);
 		Button(panel, "移除记录", 458, 90, 84, DeleteJobs, false);
 		Button(panel, "清空已完成", 548, 90, 98, ClearCompleted, false);
@@ -339,13 +339,15 @@ internal sealed partial class Window : Form {
 		license.Text = "正在校验授权…";
 		Actions();
 		try {
-			Dictionary<string, object> response = await Task.Factory.StartNew(Server.Time);
+			Dictionary<string, object> response = await Task.Run(() => Cloud.Api("card.me", null, token, lifetime.Token));
 			SetClock(response);
 			busy = false;
 			Switch(0);
 			TryPromptLogin();
 		} catch(OperationCanceledException) {
 			if(!IsDisposed) Expire("授权已到期，请重新登录。");
+		} catch(CloudError ex) when(ex.Status == 401) {
+			busy = false; Expire(ex.Message);
 		} catch(Exception ex) {
 			license.Text = "授权校验失败";
 			SetStatus("当前未连接：" + ex.Message + "，稍后自动重试。", true);
@@ -366,49 +368,12 @@ internal sealed partial class Window : Form {
 		folders[""] = "你的空间"; RenderTree(); SetStatus(message, true);
 		promptPending = true; TryPromptLogin();
 	}
-	private async void PromptLogin() {
-		promptPending = false;
-		while(!locked && !IsDisposed && !closing) {
-			Switch(2);
-			using(LoginDialog dialog = new LoginDialog(Server.Demo)) {
-				if(dialog.ShowDialog(this) != DialogResult.OK) Environment.Exit(0);
-			Work(delegate {
-				Dictionary<string, object> input = new Dictionary<string, object>();
-				input["card_key"] = dialog.CardKey;
-				if(dialog.Demo) demo = true;
-				return Server.Login(input);
-			}, delegate(Dictionary<string, object> result) {
-				if(result.ContainsKey("machine")) throw new Exception("该卡已绑定其他设备，请解绑后再登录");
-				ApplyAuth(result);
-				Switch(0); LoadSpace("", 1);
-			});
-			while(busy) await Task.Delay(50);
-			if(!locked) return;
-			}
-		}
-	}
-	private void TryPromptLogin() {
-		if(promptPending && !busy && !planning && !queueRunning && !queueLoading && !closing) PromptLogin();
-	}
 	private void CancelOperations() {
 		foreach(CancellationTokenSource value in new[] { cancel, queueCancel, planCancel })
 			if(value != null) {
 				try { value.Cancel(); } catch(ObjectDisposedException e) { Debug.WriteLine(e); }
 			}
 	}
-	private async void BeginShutdown() {
-		closing = true;
-		promptPending = false;
-		locked = true;
-		migrationWaiting = false;
-		migrationTimer.Stop();
-		CancelOperations();
-		try { clock.Persist(); } catch(Exception e) { Debug.WriteLine(e); }
-		for(int waited = 0; (queueRunning || planning) && waited < 5000; waited += 50)
-			await Task.Delay(50);
-		if(!IsDisposed) Close();
-	}
-
 	private void Actions() {
 		if(closing || IsDisposed) return;
 		bool ready = token != "" && !locked && !busy;
@@ -478,23 +443,5 @@ internal sealed partial class Window : Form {
 		try { BeginInvoke(new Action(delegate {
 			if(!IsDisposed && !closing) fn();
 		})); } catch(InvalidOperationException e) { Debug.WriteLine(e); }
-	}
-
-	private async void Work(Func<CancellationToken, Dictionary<string, object>> fn, Action<Dictionary<string, object>> done) {
-		if(busy) return;
-		busy = true; Actions();
-		SetStatus("正在处理…");
-		CancellationTokenSource work = new CancellationTokenSource();
-		cancel = work;
-		try {
-			Dictionary<string, object> result = await Task.Factory.StartNew(delegate { return fn(work.Token); });
-			if(!IsDisposed) done(result);
-		} catch(Exception ex) {
-			if(!IsDisposed) SetStatus("未连接：" + ex.Message + "，请稍后重试。", true);
-		} finally {
-			if(cancel == work) cancel = null;
-			work.Dispose();
-			if(!IsDisposed) { busy = false; Actions(); TryPromptLogin(); }
-		}
 	}
 }

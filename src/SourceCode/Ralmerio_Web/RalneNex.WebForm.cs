@@ -22,7 +22,7 @@ internal sealed partial class Window : Form
             queueOwner = owner;
             queue.Clear();
             reportOutbox.Clear();
-            var snapshot = await Task.Run(() => ReadQueueSnapshot(owner));
+            var snapshot = await Task.Run(() => DesktopQueueStore.Load(LocalPath("queue-" + owner + ".json")));
             if (closing || epoch != authEpoch || generation != queueLoadGeneration) return;
             queue.AddRange(snapshot.Jobs);
             foreach (Dictionary<string, object> report in snapshot.Reports)
@@ -52,7 +52,7 @@ internal sealed partial class Window : Form
                         Post(async () =>
                         {
                             if (epoch != authEpoch) return;
-                            await TryFinalReportSync(token, epoch);
+                            await ReflushReportOutboxAsync(token, epoch);
                         });
                 }
             }
