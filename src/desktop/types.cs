@@ -84,15 +84,18 @@ static class DesktopQueueStore {
         try {
             var root = Cloud.Json.DeserializeObject(text) as Dictionary<string, object>; if (root == null) throw new FormatException();
             string folder = Field(root, "save_folder"); object rawSlots; int slots = root.TryGetValue("parallel_files", out rawSlots) ? Convert.ToInt32(rawSlots) : 2;
-            if (slots < 1 || slots > 4 || (folder != "" && !Path.IsPathRooted(folder))) throw new FormatException();
+            if (slots < 1 || slots > 4 || (folder != "" && !Rooted(folder))) throw new FormatException();
             return new DesktopPreferencesSnapshot { SaveFolder = folder, ParallelFiles = slots, Exists = true };
         } catch (Exception error) { throw new IOException("下载设置无法读取，原文件已保留。", error); }
     }
 
     public static void SavePreferences(string path, DesktopPreferencesSnapshot settings) {
-        if (settings == null || settings.ParallelFiles < 1 || settings.ParallelFiles > 4 || !Path.IsPathRooted(settings.SaveFolder)) throw new IOException("下载设置无效，未写入文件。");
+        if (settings == null || settings.ParallelFiles < 1 || settings.ParallelFiles > 4 || !Rooted(settings.SaveFolder)) throw new IOException("下载设置无效，未写入文件。");
         AtomicWrite(path, Cloud.Json.Serialize(Cloud.Body("save_folder", settings.SaveFolder, "parallel_files", settings.ParallelFiles)));
     }
+
+    // A UNC share is a rooted folder here too, also where Path knows only '/'.
+    static bool Rooted(string folder) { return Path.IsPathRooted(folder) || folder.StartsWith(@"\\"); }
 
     public static void AtomicWrite(string path, string text) {
         path = Path.GetFullPath(path);
@@ -105,7 +108,8 @@ static class DesktopQueueStore {
             using (var stream = new FileStream(next, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
                 stream.Write(bytes, 0, bytes.Length); stream.Flush(true);
             }
-            if (File.Exists(path)) File.Replace(next, path, null); else File.Move(next, path);
+            // A record held open without sharing is not replaced, as on Windows, where Mono's rename would.
+            if (File.Exists(path)) { using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } File.Replace(next, path, null); } else File.Move(next, path);
         } finally {
             try { if (File.Exists(next)) File.Delete(next); } catch {}
         }

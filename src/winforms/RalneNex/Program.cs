@@ -12,6 +12,13 @@ using System.Windows.Forms;
 
 static class Program {
     public const string Version = "0.15.6";
+    // Mono's DrawToBitmap paints the form without its controls: there the picture is read from the X screen.
+    static void Draw(Form window, Bitmap image) {
+        if (Type.GetType("Mono.Runtime") == null) { window.DrawToBitmap(image, new Rectangle(Point.Empty, window.Size)); return; }
+        for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(25); }
+        using (Graphics graphics = Graphics.FromImage(image))
+            graphics.CopyFromScreen(window.PointToScreen(Point.Empty), Point.Empty, window.ClientSize);
+    }
     [STAThread]
     static void Main(string[] args) {
         AnnouncementService.Suppress = args.Length > 0;
@@ -32,7 +39,7 @@ static class Program {
                 login.Show();
                 Application.DoEvents();
                 using (Bitmap image = new Bitmap(login.Width, login.Height)) {
-                    login.DrawToBitmap(image, new Rectangle(Point.Empty, login.Size));
+                    Draw(login, image);
                     image.Save(args[1], System.Drawing.Imaging.ImageFormat.Png);
                 }
             }
@@ -48,7 +55,7 @@ static class Program {
                 dialog.Show();
                 Application.DoEvents();
                 using (Bitmap image = new Bitmap(dialog.Width, dialog.Height)) {
-                    dialog.DrawToBitmap(image, new Rectangle(Point.Empty, dialog.Size));
+                    Draw(dialog, image);
                     image.Save(args[1], System.Drawing.Imaging.ImageFormat.Png);
                 }
             }
@@ -66,7 +73,7 @@ static class Program {
                 picker.Show();
                 Application.DoEvents();
                 using (Bitmap image = new Bitmap(picker.Width, picker.Height)) {
-                    picker.DrawToBitmap(image, new Rectangle(Point.Empty, picker.Size));
+                    Draw(picker, image);
                     image.Save(args[1], System.Drawing.Imaging.ImageFormat.Png);
                 }
             }
@@ -80,7 +87,7 @@ static class Program {
                 window.PreviewSettings();
                 Application.DoEvents();
                 using (Bitmap image = new Bitmap(window.Width, window.Height)) {
-                    window.DrawToBitmap(image, new Rectangle(Point.Empty, window.Size));
+                    Draw(window, image);
                     image.Save(args[1], System.Drawing.Imaging.ImageFormat.Png);
                 }
             }
@@ -131,7 +138,7 @@ static class Program {
                     request["file_ids"], Cloud.Text(request, "token"), CancellationToken.None);
                 List<QueueJob> jobs = DesktopDownloadPlan.Build(
                     (IEnumerable)plan["files"],
-                    Cloud.Text(request, "destination"), false);
+                    Cloud.Text(request, "destination"), false, new string[0]);
                 result = Cloud.Body(
                     "status", "PASS",
                     "files", jobs.Count,
@@ -184,7 +191,7 @@ static class Program {
                 window.PerformLayout();
                 Application.DoEvents();
                 using (Bitmap image = new Bitmap(window.Width, window.Height)) {
-                    window.DrawToBitmap(image, new Rectangle(Point.Empty, window.Size));
+                    Draw(window, image);
                     image.Save(args[1], System.Drawing.Imaging.ImageFormat.Png);
                 }
             }
@@ -198,7 +205,7 @@ static class Program {
                 window.Show();
                 Application.DoEvents();
                 using (Bitmap image = new Bitmap(window.Width, window.Height)) {
-                    window.DrawToBitmap(image, new Rectangle(Point.Empty, window.Size));
+                    Draw(window, image);
                     image.Save(args[1], System.Drawing.Imaging.ImageFormat.Png);
                 }
             }
@@ -314,7 +321,7 @@ static class Program {
                 object gate = new object();
                 Dictionary<object, int> activeConnections = new Dictionary<object, int>();
                 int peakFiles = 0, peakConnections = 0;
-                ParallelQueue.Pump(2, CancellationToken.None, (taken, busyPaths) => {
+                ParallelQueue.Pump<Dictionary<string, object>>(2, CancellationToken.None, (taken, busyPaths) => {
                     return plans.FirstOrDefault(f => (bool)f["ready"] && !taken.Contains(f));
                 }, f => Cloud.Text(f, "path"), f => {
                     Dictionary<string, object> launch = Cloud.Map(f["ticket"]);
