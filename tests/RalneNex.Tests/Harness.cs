@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+
+// One UI thread for every window of the tests, as the program has one.
+static class Ui {
+    static readonly Control marshal = Start();
+
+    static Control Start() {
+        Control created = null;
+        var ready = new ManualResetEventSlim();
+        var thread = new Thread(() => {
+            var control = new Control();
+            control.CreateControl();
+            created = control;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return created;
+    }
+
+    public static T Call<T>(Func<T> fn) { return (T)marshal.Invoke(fn); }
+    public static void Do(Action fn) { marshal.Invoke(fn); }
+    // For what opens a modal dialog: the call returns while the dialog runs.
+    public static void Post(Action fn) { marshal.BeginInvoke(fn); }
+
+    public static void Until(Func<bool> done, string what, int seconds = 30) {
+        var clock = Stopwatch.StartNew();
+        while (!Call(done)) {
+            if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException("等待超时：" + what);
+            Thread.Sleep(100);
+        }
+    }
+
+    public static Form Dialog(string title, int seconds = 30) {
+        Form found = null;
+        Until(() => (found = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Text == title && f.Visible)) != null, "对话框 " + title, seconds);
+        return found;
+    }
+
+    public static IEnumerable<Control> All(Control root) {
+        foreach (Control child in root.Controls) {
+            yield return child;
+            foreach (Control inner in All(child)) yield return inner;
+        }
+    }
+
+    public static T Find<T>(Control root, string text) where T : Control {
+        return Call(() => All(root).OfType<T>().First(c => c.Text == text));
+    }
+
+    public static void Click(Control root, string text) {
+        var button = Find<ButtonBase>(root, text);
+        Do(() => ((Button)button).PerformClick());
+    }
+
+    // Clicks a button whose handler opens a modal dialog.
+    public static void Press(Control root, string text) {
+        var button = Find<Button>(root, text);
+        Post(() => button.PerformClick());
+    }
+
+    public static T Get<T>(object owner, string name) {
+        return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner);
+    }
+}
+
+// A session set on the service stand-in of stubs/ by the test itself, behind the licence.
+sealed class Session {
+    public readonly string Token = Guid.NewGuid().ToString("N"), Card = Guid.NewGuid().ToString("N"), Root;
+
+    public Session(object files, int pageSize = 100, int expiresIn = 3600, int maxConnections = 4, int planPageSize = 500) {
+        Root = Cloud.Text(Control("session", Cloud.Body("token", Token, "card_id", Card, "files", files, "page_size", pageSize,
+            "expires_in", expiresIn, "max_connections", maxConnections, "plan_page_size", planPageSize)), "root");
+    }
+
+    public static Dictionary<string, object> Control(string action, Dictionary<string, object> body) {
+        var request = (HttpWebRequest)WebRequest.Create(Cloud.Origin + "/_stub/" + action);
+        request.Method = "POST";
+        byte[] data = Encoding.UTF8.GetBytes(Cloud.Json.Serialize(body));
+        using (var stream = request.GetRequestStream()) stream.Write(data, 0, data.Length);
+        using (var response = request.GetResponse())
+        using (var reader = new StreamReader(response.GetResponseStream())) return Cloud.Map(Cloud.Json.DeserializeObject(reader.ReadToEnd()));
+    }
+
+    public Dictionary<string, object> State() { return Control("state", Cloud.Body("card_id", Card)); }
+
+    // What LoginWindow hands Program after card.login, built from card.me of this session.
+    public Dictionary<string, object> Auth() {
+        var me = Cloud.Api("card.me", null, Token);
+        me["token"] = Token;
+        return me;
+    }
+
+    public Window Open() {
+        AnnouncementService.Suppress = true;
+        var auth = Auth();
+        return Ui.Call(() => { var window = new Window(auth); window.Show(); return window; });
+    }
+
+    public static void Close(Form window) {
+        Ui.Do(() => window.Close());
+        Ui.Until(() => window.IsDisposed, "窗口关闭");
+    }
+
+    public static string Local(string file) {
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalneNex", file);
+    }
+}
