@@ -308,7 +308,8 @@ def control(action, body):
                 "expires_at": int(time.time()) + int(body.get("expires_in", 3600)), "tickets": [],
                 "page_size": int(body.get("page_size", 100)), "plan_page_size": int(body.get("plan_page_size", 500)),
                 "max_connections": int(body.get("max_connections", 4)), "quota_bytes": int(body.get("quota_bytes", 200 << 30)),
-                "tickets_per_second": int(body.get("tickets_per_second", 50))}
+                "tickets_per_second": int(body.get("tickets_per_second", 50)), "throttle": int(body.get("throttle", 0)),
+                "active": {}, "peak_files": 0, "peak_connections": {}, "served": {}}
         return {"ok": True, "root": root}
     if action == "share":
         share = os.path.join(DATA, "shares", str(body["share_id"]))
@@ -324,7 +325,8 @@ def control(action, body):
     if action == "state":
         with lock:
             session = next(s for s in sessions.values() if s["card_id"] == body["card_id"])
-            return {"usage": dict(session["usage"]), "log": list(session["log"])}
+            return {"usage": dict(session["usage"]), "log": list(session["log"]), "peak_files": session["peak_files"],
+                    "peak_connections": dict(session["peak_connections"]), "served": dict(session["served"])}
     raise Refusal(404, "unknown control")
 
 
@@ -413,9 +415,24 @@ class Handler(BaseHTTPRequestHandler):
         if ranged:
             self.send_header("Content-Range", "bytes %d-%d/%d" % (start, end, size))
         self.end_headers()
+        session = sessions.get(grant["token"], {"active": {}, "peak_connections": {}, "throttle": 0, "peak_files": 0, "served": {}})
+        name = os.path.basename(grant["path"])
+        with lock:
+            # What the tests read back: how many files and connections were served at once.
+            session["active"][name] = session["active"].get(name, 0) + 1
+            session["peak_files"] = max(session["peak_files"], sum(1 for n in session["active"].values() if n))
+            session["peak_connections"][name] = max(session["peak_connections"].get(name, 0), session["active"][name])
+        try:
+            self.stream(grant, fault, start, end - start + 1, session)
+        finally:
+            with lock:
+                session["active"][name] -= 1
+
+    def stream(self, grant, fault, start, left, session):
+        name, throttle = os.path.basename(grant["path"]), session["throttle"]
         with open(grant["path"], "rb") as stream:
             stream.seek(start)
-            left = end - start + 1
+            began, sent = time.monotonic(), 0
             while left > 0:
                 block = stream.read(min(65536, left))
                 with lock:
@@ -429,7 +446,11 @@ class Handler(BaseHTTPRequestHandler):
                     self.close_connection = True
                     return
                 self.wfile.write(block)
-                left -= len(block)
+                left, sent = left - len(block), sent + len(block)
+                with lock:
+                    session["served"][name] = session["served"].get(name, 0) + len(block)
+                if throttle:
+                    time.sleep(max(0.0, began + sent / throttle - time.monotonic()))
 
 
 def main():

@@ -70,6 +70,13 @@ static class Ui {
         Post(() => button.PerformClick());
     }
 
+    // Raises an event of a control as the user's mouse or keyboard does, e.g. OnDoubleClick.
+    public static void Raise(Control control, string method, EventArgs args) {
+        Do(() => typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { args }));
+    }
+
+    public static void Answer(Form dialog, DialogResult result) { Do(() => dialog.DialogResult = result); }
+
     public static T Get<T>(object owner, string name) {
         return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner);
     }
@@ -79,9 +86,11 @@ static class Ui {
 sealed class Session {
     public readonly string Token = Guid.NewGuid().ToString("N"), Card = Guid.NewGuid().ToString("N"), Root;
 
-    public Session(object files, int pageSize = 100, int expiresIn = 3600, int maxConnections = 4, int planPageSize = 500) {
-        Root = Cloud.Text(Control("session", Cloud.Body("token", Token, "card_id", Card, "files", files, "page_size", pageSize,
-            "expires_in", expiresIn, "max_connections", maxConnections, "plan_page_size", planPageSize)), "root");
+    // options: the stand-in's session settings, e.g. "page_size", 2, "expires_in", 5, "max_connections", 3, "throttle", bytes/s.
+    public Session(object files, params object[] options) {
+        var body = Cloud.Body(options);
+        body["token"] = Token; body["card_id"] = Card; body["files"] = files;
+        Root = Cloud.Text(Control("session", body), "root");
     }
 
     public static Dictionary<string, object> Control(string action, Dictionary<string, object> body) {

@@ -1,0 +1,110 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Windows.Forms;
+using Xunit;
+
+public class DownloadTests {
+    static string Hash(string path) {
+        using (var sha = SHA256.Create()) using (var stream = File.OpenRead(path))
+            return string.Concat(sha.ComputeHash(stream).Select(b => b.ToString("x2")));
+    }
+
+    static QueueJob[] Jobs(Window window) { return Ui.Get<DesktopJobQueue>(window, "queue").Snapshot(); }
+
+    static bool Done(Window window, int count) {
+        var jobs = Jobs(window);
+        return jobs.Length == count && jobs.All(j => j.State == "已完成");
+    }
+
+    // The download folder and 同时下载文件数 as the settings keep them.
+    static string Prepare(int parallel) {
+        var folder = Path.Combine(Path.GetTempPath(), "yl-downloads-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        DesktopQueueStore.SavePreferences(Session.Local("preferences.json"), new DesktopPreferencesSnapshot { SaveFolder = folder, ParallelFiles = parallel });
+        return folder;
+    }
+
+    static Window Open(Session session, string folder, int count) {
+        var window = session.Open();
+        Ui.Until(() => Ui.Get<ListView>(window, "files").Items.Count == count && Ui.Get<RoundedEntry>(window, "settingsFolderEntry").Text == folder, "空间与设置");
+        return window;
+    }
+
+    static void Check(Window window, params string[] names) {
+        Ui.Do(() => { foreach (ListViewItem item in Ui.Get<ListView>(window, "files").Items) item.Checked = names.Contains(item.Text); });
+    }
+
+    static long Number(Dictionary<string, object> map, string key) { return Convert.ToInt64(map[key]); }
+
+    [Fact]
+    public void FolderAndSingleFileDownloadInParallelWithTheTicketsConnections() {
+        var session = new Session(Cloud.Body("课程/第一章/readme.txt", 300000, "课程/第二章/readme.txt", 200000, "课程/video.bin", 3000000,
+            "课程/notes.txt", 100000, "single.pdf", 500000), "max_connections", 3, "throttle", 1000000);
+        string folder = Prepare(2);
+        var window = Open(session, folder, 2);
+        try {
+            Check(window, "课程");
+            Ui.Press(window, "下载所选");
+            Ui.Click(Ui.Dialog("Browse For Folder"), "OK");
+            Ui.Until(() => Done(window, 4), "目录下载完成");
+            Ui.Click(window, "我的空间");
+            Check(window, "single.pdf");
+            Ui.Press(window, "下载所选");
+            Ui.Click(Ui.Dialog("Save As"), "Save");
+            Ui.Until(() => Done(window, 5), "单文件下载完成");
+            foreach (var job in Jobs(window)) {
+                string source = Path.Combine(session.Root, job.Directory.TrimStart('/'));
+                Assert.Equal(Hash(source), job.Hash);
+                Assert.Equal(job.Hash, Hash(job.Path));
+            }
+            Assert.True(File.Exists(Path.Combine(folder, "课程", "第一章", "readme.txt")));
+            Assert.True(File.Exists(Path.Combine(folder, "课程", "第二章", "readme.txt")));
+            Assert.True(File.Exists(Path.Combine(folder, "single.pdf")));
+            var state = session.State();
+            Assert.Equal(2, Convert.ToInt32(state["peak_files"]));
+            Assert.Equal(3, Convert.ToInt32(Cloud.Map(state["peak_connections"])["video.bin"]));
+            Ui.Until(() => Number(Cloud.Map(session.State()["usage"]), "downloaded_bytes") == 4100000, "回执上报");
+            var receipts = ((IEnumerable)session.State()["log"]).Cast<object>().Select(r => Cloud.Text(Cloud.Map(r), "receipt_id")).ToArray();
+            Assert.Equal(5, receipts.Length);
+            Assert.Equal(5, receipts.Distinct().Count());
+        } finally { Session.Close(window); }
+    }
+
+    [Fact]
+    public void RejectedTicketIsFetchedAgainAndResumesFromDisk() {
+        var session = new Session(Cloud.Body("big.bin", 4000000, "other.bin", 1000), "max_connections", 4, "throttle", 2000000);
+        Session.Control("fault", Cloud.Body("name", "big.bin", "reject_after", 1500000));
+        string folder = Prepare(1);
+        var window = Open(session, folder, 2);
+        try {
+            Check(window, "big.bin", "other.bin");
+            Ui.Press(window, "下载所选");
+            Ui.Click(Ui.Dialog("Browse For Folder"), "OK");
+            Ui.Until(() => Done(window, 2), "下载完成");
+            Assert.Equal(Hash(Path.Combine(session.Root, "big.bin")), Hash(Path.Combine(folder, "big.bin")));
+            long served = Number(Cloud.Map(session.State()["served"]), "big.bin");
+            Assert.InRange(served, 4000000, 4000000 + 4 * 65536);
+        } finally { Session.Close(window); }
+    }
+
+    [Fact]
+    public void TransientFailureRetriesThreeTimesThenFailsAndIsReported() {
+        var session = new Session(Cloud.Body("broken.bin", 1000));
+        Session.Control("fault", Cloud.Body("name", "broken.bin", "status", 500));
+        string folder = Prepare(2);
+        var window = Open(session, folder, 1);
+        try {
+            Check(window, "broken.bin");
+            Ui.Press(window, "下载所选");
+            Ui.Click(Ui.Dialog("Save As"), "Save");
+            Ui.Until(() => Jobs(window).Length == 1 && Jobs(window)[0].State == "失败", "失败", 40);
+            Assert.Equal(3, Jobs(window)[0].Failures);
+            Ui.Until(() => Number(Cloud.Map(session.State()["usage"]), "failed_files") == 1, "失败上报");
+            Assert.False(File.Exists(Path.Combine(folder, "broken.bin")));
+        } finally { Session.Close(window); }
+    }
+}
