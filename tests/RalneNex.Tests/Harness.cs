@@ -56,7 +56,7 @@ static class Ui {
     }
 
     public static T Find<T>(Control root, string text) where T : Control {
-        return Call(() => All(root).OfType<T>().First(c => c.Text == text));
+        return Call(() => All(root).OfType<T>().Where(c => c.Text == text).OrderByDescending(c => c.Visible).First());
     }
 
     public static void Click(Control root, string text) {
@@ -117,7 +117,9 @@ sealed class Session {
         return Ui.Call(() => { var window = new Window(auth); window.Show(); return window; });
     }
 
+    // Dialogs a failed test left open are cancelled first, so that its own error shows.
     public static void Close(Form window) {
+        Ui.Do(() => { foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray()) dialog.DialogResult = DialogResult.Cancel; });
         Ui.Do(() => window.Close());
         Ui.Until(() => window.IsDisposed, "窗口关闭");
     }
