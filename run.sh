@@ -38,7 +38,7 @@ case "${1:-test}" in
   test)
     setup; stand_in
     runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472)/xunit.console.exe
-    xvfb-run -a -s "$screen" mono "$runner" tests/RalneNex.Tests/bin/Release/net48/RalneNex.Tests.dll \
+    timeout 3600 xvfb-run -a -s "$screen" mono "$runner" tests/RalneNex.Tests/bin/Release/net48/RalneNex.Tests.dll \
       -parallel none -noshadow -noappdomain "${@:2}" | tee "$STUB_HOME/tests.log"
     status=${PIPESTATUS[0]}
     sed -nE 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/p' "$STUB_HOME/tests.log" | tail -1 |

@@ -72,7 +72,7 @@ static class Ui {
 
     // Raises an event of a control as the user's mouse or keyboard does, e.g. OnDoubleClick.
     public static void Raise(Control control, string method, EventArgs args) {
-        Do(() => typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { args }));
+        Do(() => control.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { args }));
     }
 
     public static void Answer(Form dialog, DialogResult result) { Do(() => dialog.DialogResult = result); }
