@@ -44,7 +44,7 @@ static class Ui {
 
     public static Form Dialog(string title, int seconds = 30) {
         Form found = null;
-        Until(() => (found = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Text == title && f.Visible)) != null, "对话框 " + title, seconds);
+        Until(() => (found = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Text == title && f.Visible && f.Modal)) != null, "对话框 " + title, seconds);
         return found;
     }
 

@@ -25,11 +25,11 @@ public class ProgramTests {
     [Fact]
     public void LoginRefusesEveryCardShowsRenewalAndRemembersTheCard() {
         AnnouncementService.Suppress = false;
+        CardMemory.Save("");
+        var login = Ui.Call(() => { var w = new LoginWindow(); w.Show(); return w; });
         try {
-            var login = Ui.Call(() => { var w = new LoginWindow(); w.Show(); return w; });
             var feedback = Ui.Get<Label>(login, "feedback");
             Ui.Until(() => Ui.All(login).OfType<Label>().Any(l => l.Text == "永乐云 · 卡密问题请联系服务方"), "页脚");
-            Ui.Do(() => Ui.Get<TextBox>(login, "key").Text = "");
             Ui.Click(login, "进入下载服务");
             Assert.Equal("请输入时间卡卡密。", Ui.Call(() => feedback.Text));
             Ui.Do(() => Ui.Get<TextBox>(login, "key").Text = "YL-TEST-0001");
@@ -41,8 +41,10 @@ public class ProgramTests {
             login = Ui.Call(() => { var w = new LoginWindow(); w.Show(); return w; });
             Ui.Until(() => Ui.Get<TextBox>(login, "key").Text == "YL-TEST-0001" || Ui.Get<Label>(login, "feedback").Text == Refusal, "记住的卡密");
             Ui.Answer(Ui.Dialog("联系续费"), DialogResult.OK);
+        } finally {
+            AnnouncementService.Suppress = true;
             Ui.Do(() => login.Close());
-        } finally { AnnouncementService.Suppress = true; }
+        }
     }
 
     [Fact]

@@ -57,28 +57,32 @@ public class WindowTests {
     public void AuthorizationShowsTheCardAndLogoutEndsTheSession() {
         var session = new Session(Cloud.Body("a.txt", "a"));
         var window = Open(session, 1);
-        Ui.Click(window, "设置");
-        Ui.Press(window, "管理授权");
-        var dialog = Ui.Dialog("管理授权");
-        Assert.Contains(Ui.Call(() => Ui.All(dialog).OfType<Label>().Select(l => l.Text).ToArray()),
-            text => text.StartsWith("尾号 " + session.Card.Substring(28).ToUpperInvariant() + " · 到期 "));
-        Ui.Click(dialog, "退出当前卡密");
-        var login = Ui.Dialog("永乐云 · 卡密登录");
-        var error = Assert.Throws<CloudError>(() => Cloud.Api("card.me", null, session.Token));
-        Assert.Equal(401, error.Status);
-        Ui.Answer(login, DialogResult.Cancel);
-        Ui.Until(() => window.IsDisposed, "窗口关闭");
+        try {
+            Ui.Click(window, "设置");
+            Ui.Press(window, "管理授权");
+            var dialog = Ui.Dialog("管理授权");
+            Assert.Contains(Ui.Call(() => Ui.All(dialog).OfType<Label>().Select(l => l.Text).ToArray()),
+                text => text.StartsWith("尾号 " + session.Card.Substring(28).ToUpperInvariant() + " · 到期 "));
+            Ui.Click(dialog, "退出当前卡密");
+            var login = Ui.Dialog("永乐云 · 卡密登录");
+            var error = Assert.Throws<CloudError>(() => Cloud.Api("card.me", null, session.Token));
+            Assert.Equal(401, error.Status);
+            Ui.Answer(login, DialogResult.Cancel);
+            Ui.Until(() => window.IsDisposed, "窗口关闭");
+        } finally { if (!window.IsDisposed) Session.Close(window); }
     }
 
     [Fact]
     public void ExpiredCardLocksTheWindowAndAsksForACard() {
         var session = new Session(Cloud.Body("a.txt", "a"), "expires_in", 4);
         var window = Open(session, 1);
-        var login = Ui.Dialog("永乐云 · 卡密登录", 20);
-        Assert.Equal("卡密已到期，请续费后重新登录。", Status(window));
-        Assert.Equal(0, Ui.Call(() => Ui.Get<ListView>(window, "files").Items.Count));
-        Ui.Answer(login, DialogResult.Cancel);
-        Ui.Until(() => window.IsDisposed, "窗口关闭");
+        try {
+            var login = Ui.Dialog("永乐云 · 卡密登录", 20);
+            Assert.Equal("卡密已到期，请续费后重新登录。", Status(window));
+            Assert.Equal(0, Ui.Call(() => Ui.Get<ListView>(window, "files").Items.Count));
+            Ui.Answer(login, DialogResult.Cancel);
+            Ui.Until(() => window.IsDisposed, "窗口关闭");
+        } finally { if (!window.IsDisposed) Session.Close(window); }
     }
 
     [Fact]
