@@ -37,7 +37,7 @@ stand_in() {
 case "${1:-test}" in
   test)
     setup; stand_in
-    runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472)/xunit.console.exe
+    runner=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
     timeout 3600 xvfb-run -a -s "$screen" mono "$runner" tests/RalneNex.Tests/bin/Release/net48/RalneNex.Tests.dll \
       -parallel none -noshadow -noappdomain "${@:2}" | tee "$STUB_HOME/tests.log"
     status=${PIPESTATUS[0]}

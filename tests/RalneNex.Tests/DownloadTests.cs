@@ -20,39 +20,21 @@ public class DownloadTests {
         return jobs.Length == count && jobs.All(j => j.State == "已完成");
     }
 
-    // The download folder and 同时下载文件数 as the settings keep them.
-    static string Prepare(int parallel) {
-        var folder = Path.Combine(Path.GetTempPath(), "yl-downloads-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        DesktopQueueStore.SavePreferences(Session.Local("preferences.json"), new DesktopPreferencesSnapshot { SaveFolder = folder, ParallelFiles = parallel });
-        return folder;
-    }
-
-    static Window Open(Session session, string folder, int count) {
-        var window = session.Open();
-        Ui.Until(() => Ui.Get<ListView>(window, "files").Items.Count == count && Ui.Get<RoundedEntry>(window, "settingsFolderEntry").Text == folder, "空间与设置");
-        return window;
-    }
-
-    static void Check(Window window, params string[] names) {
-        Ui.Do(() => { foreach (ListViewItem item in Ui.Get<ListView>(window, "files").Items) item.Checked = names.Contains(item.Text); });
-    }
-
     static long Number(Dictionary<string, object> map, string key) { return Convert.ToInt64(map[key]); }
 
     [Fact]
     public void FolderAndSingleFileDownloadInParallelWithTheTicketsConnections() {
         var session = new Session(Cloud.Body("课程/第一章/readme.txt", 300000, "课程/第二章/readme.txt", 200000, "课程/video.bin", 3000000,
             "课程/notes.txt", 100000, "single.pdf", 500000), "max_connections", 3, "throttle", 1000000);
-        string folder = Prepare(2);
-        var window = Open(session, folder, 2);
+        string folder = Session.Downloads(2);
+        var window = session.Open(2, folder);
         try {
-            Check(window, "课程");
+            Session.Check(window, "课程");
             Ui.Press(window, "下载所选");
             Ui.Click(Ui.Dialog("Browse For Folder"), "OK");
             Ui.Until(() => Done(window, 4), "目录下载完成");
             Ui.Click(window, "我的空间");
-            Check(window, "single.pdf");
+            Session.Check(window, "single.pdf");
             Ui.Press(window, "下载所选");
             Ui.Click(Ui.Dialog("Save As"), "Save");
             Ui.Until(() => Done(window, 5), "单文件下载完成");
@@ -78,10 +60,10 @@ public class DownloadTests {
     public void RejectedTicketIsFetchedAgainAndResumesFromDisk() {
         var session = new Session(Cloud.Body("big.bin", 4000000, "other.bin", 1000), "max_connections", 4, "throttle", 2000000);
         Session.Control("fault", Cloud.Body("name", "big.bin", "reject_after", 1500000));
-        string folder = Prepare(1);
-        var window = Open(session, folder, 2);
+        string folder = Session.Downloads(1);
+        var window = session.Open(2, folder);
         try {
-            Check(window, "big.bin", "other.bin");
+            Session.Check(window, "big.bin", "other.bin");
             Ui.Press(window, "下载所选");
             Ui.Click(Ui.Dialog("Browse For Folder"), "OK");
             Ui.Until(() => Done(window, 2), "下载完成");
@@ -95,10 +77,10 @@ public class DownloadTests {
     public void TransientFailureRetriesThreeTimesThenFailsAndIsReported() {
         var session = new Session(Cloud.Body("broken.bin", 1000));
         Session.Control("fault", Cloud.Body("name", "broken.bin", "status", 500));
-        string folder = Prepare(2);
-        var window = Open(session, folder, 1);
+        string folder = Session.Downloads(2);
+        var window = session.Open(1, folder);
         try {
-            Check(window, "broken.bin");
+            Session.Check(window, "broken.bin");
             Ui.Press(window, "下载所选");
             Ui.Click(Ui.Dialog("Save As"), "Save");
             Ui.Until(() => Jobs(window).Length == 1 && Jobs(window)[0].State == "失败", "失败", 40);

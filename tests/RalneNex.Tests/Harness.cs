@@ -118,6 +118,26 @@ sealed class Session {
     }
 
     // Dialogs a failed test left open are cancelled first, so that its own error shows.
+    // The window with its space listed, and the settings' download folder where one is given.
+    public Window Open(int rows, string folder = null) {
+        var window = Open();
+        Ui.Until(() => Ui.Get<ListView>(window, "files").Items.Count == rows &&
+            (folder == null || Ui.Get<RoundedEntry>(window, "settingsFolderEntry").Text == folder), "空间与设置");
+        return window;
+    }
+
+    // A new download folder and 同时下载文件数, kept as the settings keep them.
+    public static string Downloads(int parallel) {
+        var folder = Path.Combine(Path.GetTempPath(), "yl-downloads-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        DesktopQueueStore.SavePreferences(Local("preferences.json"), new DesktopPreferencesSnapshot { SaveFolder = folder, ParallelFiles = parallel });
+        return folder;
+    }
+
+    public static void Check(Window window, params string[] names) {
+        Ui.Do(() => { foreach (ListViewItem item in Ui.Get<ListView>(window, "files").Items) item.Checked = names.Contains(item.Text); });
+    }
+
     public static void Close(Form window) {
         Ui.Do(() => { foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray()) dialog.DialogResult = DialogResult.Cancel; });
         Ui.Do(() => window.Close());

@@ -30,9 +30,8 @@ public class ImportTests {
     [Fact]
     public void ShareIsBrowsedTickedAndImportedIntoTheChosenFolder() {
         var session = new Session(Cloud.Body("目标/", ""), "page_size", 2);
-        var window = session.Open();
+        var window = session.Open(1);
         try {
-            Ui.Until(() => Ui.Get<ListView>(window, "files").Items.Count == 1, "空间");
             var dialog = Open(window, Share("ab12"), "ab12");
             Ui.Until(() => Rows(dialog).SequenceEqual(new[] { "课程", "答案.txt" }), "分享第一页");
             Ui.Click(dialog, "下一页");
@@ -66,9 +65,8 @@ public class ImportTests {
     [Fact]
     public void WrongCodeAndTextWithoutLinkShowTheRefusal() {
         var session = new Session(Cloud.Body("a.txt", "a"));
-        var window = session.Open();
+        var window = session.Open(1);
         try {
-            Ui.Until(() => Ui.Get<ListView>(window, "files").Items.Count == 1, "空间");
             var dialog = Open(window, Share("cd34"), "zzzz");
             Ui.Until(() => Message(dialog) == "提取码错误，请检查后重试。", "提取码错误");
             Ui.Do(() => Ui.Get<TextBox>(dialog, "source").Text = "没有链接的文字");
@@ -83,9 +81,8 @@ public class ImportTests {
     [Fact]
     public void ClosingStopsTheWaitAndReopeningRecoversThePendingImport() {
         var session = new Session(Cloud.Body("a.txt", "a"));
-        var window = session.Open();
+        var window = session.Open(1);
         try {
-            Ui.Until(() => Ui.Get<ListView>(window, "files").Items.Count == 1, "空间");
             var dialog = Open(window, Share("ef56"), "ef56");
             Ui.Until(() => Rows(dialog).Length == 3, "分享");
             Tick(dialog, "讲义.pdf");

@@ -11,12 +11,9 @@ public class RecordTests {
     public void QueueIsSavedWhileWorkingAndRestoredPausedInTheNextWindow() {
         var session = new Session(Cloud.Body("r.bin", 1000000, "s.txt", "s"), "max_connections", 1, "throttle", 200000);
         string record = Session.Local("queue-" + session.Card + ".json");
-        var folder = Path.Combine(Path.GetTempPath(), "yl-records-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        DesktopQueueStore.SavePreferences(Session.Local("preferences.json"), new DesktopPreferencesSnapshot { SaveFolder = folder, ParallelFiles = 2 });
-        var window = session.Open();
-        Ui.Until(() => Ui.Get<ListView>(window, "files").Items.Count == 2 && Ui.Get<RoundedEntry>(window, "settingsFolderEntry").Text == folder, "空间");
-        Ui.Do(() => { foreach (ListViewItem item in Ui.Get<ListView>(window, "files").Items) item.Checked = true; });
+        string folder = Session.Downloads(2);
+        var window = session.Open(2, folder);
+        Session.Check(window, "r.bin", "s.txt");
         Ui.Press(window, "下载所选");
         Ui.Click(Ui.Dialog("Browse For Folder"), "OK");
         Ui.Until(() => File.Exists(record) && File.ReadAllText(record).Contains("r.bin"), "下载中写入记录");

@@ -48,9 +48,8 @@ public class SpaceTests {
     [Fact]
     public void NewFolderIsMade() {
         var session = new Session(Cloud.Body("a.txt", "a"));
-        var window = session.Open();
+        var window = session.Open(1);
         try {
-            Ui.Until(() => Names(window).Length == 1, "空间");
             Ui.Press(window, "新建文件夹");
             var dialog = Ui.Dialog("新建文件夹");
             Ui.Do(() => Ui.All(dialog).OfType<RoundedEntry>().Single().Text = "资料");
@@ -64,9 +63,8 @@ public class SpaceTests {
     [Fact]
     public void EmptyFolderNameShowsTheRefusal() {
         var session = new Session(Cloud.Body("a.txt", "a"));
-        var window = session.Open();
+        var window = session.Open(1);
         try {
-            Ui.Until(() => Names(window).Length == 1, "空间");
             Ui.Press(window, "新建文件夹");
             Ui.Click(Ui.Dialog("新建文件夹"), "确认");
             Ui.Until(() => Status(window) == "请输入文件夹名称。", "拒绝空名称");
@@ -77,9 +75,8 @@ public class SpaceTests {
     [Fact]
     public void DeleteRemovesTheCheckedItemsAfterConfirming() {
         var session = new Session(Cloud.Body("课程/a.txt", "a", "b.txt", "b", "c.txt", "c"));
-        var window = session.Open();
+        var window = session.Open(3);
         try {
-            Ui.Until(() => Names(window).Length == 3, "空间");
             Select(window, "课程", "b.txt");
             Ui.Press(window, "删除所选");
             Ui.Answer(Ui.Dialog("删除资源"), DialogResult.Yes);

@@ -21,12 +21,8 @@ public class TaskPageTests {
 
     // Opens the window, downloads the named items into a new folder and shows 下载任务.
     static Window Start(Session session, int parallel, int rows, params string[] names) {
-        var folder = Path.Combine(Path.GetTempPath(), "yl-tasks-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        DesktopQueueStore.SavePreferences(Session.Local("preferences.json"), new DesktopPreferencesSnapshot { SaveFolder = folder, ParallelFiles = parallel });
-        var window = session.Open();
-        Ui.Until(() => Ui.Get<ListView>(window, "files").Items.Count == rows && Ui.Get<RoundedEntry>(window, "settingsFolderEntry").Text == folder, "空间");
-        Ui.Do(() => { foreach (ListViewItem item in Ui.Get<ListView>(window, "files").Items) item.Checked = names.Contains(item.Text); });
+        var window = session.Open(rows, Session.Downloads(parallel));
+        Session.Check(window, names);
         Ui.Press(window, "下载所选");
         Ui.Click(Ui.Dialog("Browse For Folder"), "OK");
         Ui.Until(() => Ui.Get<DesktopJobQueue>(window, "queue").Count > 0, "加入下载");

@@ -7,19 +7,13 @@ using Xunit;
 public class WindowTests {
     static string Status(Window window) { return Ui.Call(() => Ui.Get<Label>(window, "status").Text); }
 
-    static Window Open(Session session, int rows) {
-        var window = session.Open();
-        Ui.Until(() => Ui.Get<ListView>(window, "files").Items.Count == rows, "空间");
-        return window;
-    }
-
     [Fact]
     public void SettingsKeepTheFolderAndFilesAtOnceAndMeasureTheNetwork() {
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "yl-settings-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(folder, "chosen"));
         DesktopQueueStore.SavePreferences(Session.Local("preferences.json"), new DesktopPreferencesSnapshot { SaveFolder = folder, ParallelFiles = 2 });
         var session = new Session(Cloud.Body("a.txt", "a"));
-        var window = Open(session, 1);
+        var window = session.Open(1);
         var entry = Ui.Get<RoundedEntry>(window, "settingsFolderEntry");
         try {
             Ui.Until(() => entry.Text == folder, "读取设置");
@@ -46,7 +40,7 @@ public class WindowTests {
             Ui.Until(() => Ui.All(speed).OfType<Label>().Any(l => l.Text.Contains("下载 1 GB 约需")), "测速结果");
             Ui.Answer(speed, DialogResult.Cancel);
         } finally { Session.Close(window); }
-        window = Open(session, 1);
+        window = session.Open(1);
         try {
             entry = Ui.Get<RoundedEntry>(window, "settingsFolderEntry");
             Ui.Until(() => entry.Text == Path.Combine(folder, "chosen") && Ui.Find<RadioButton>(window, "3").Checked, "恢复设置");
@@ -56,7 +50,7 @@ public class WindowTests {
     [Fact]
     public void AuthorizationShowsTheCardAndLogoutEndsTheSession() {
         var session = new Session(Cloud.Body("a.txt", "a"));
-        var window = Open(session, 1);
+        var window = session.Open(1);
         try {
             Ui.Click(window, "设置");
             Ui.Press(window, "管理授权");
@@ -75,7 +69,7 @@ public class WindowTests {
     [Fact]
     public void ExpiredCardLocksTheWindowAndAsksForACard() {
         var session = new Session(Cloud.Body("a.txt", "a"), "expires_in", 4);
-        var window = Open(session, 1);
+        var window = session.Open(1);
         try {
             var login = Ui.Dialog("永乐云 · 卡密登录", 20);
             Assert.Equal("卡密已到期，请续费后重新登录。", Status(window));
