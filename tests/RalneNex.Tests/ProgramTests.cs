@@ -44,6 +44,7 @@ public class ProgramTests {
         } finally {
             AnnouncementService.Suppress = true;
             Ui.Do(() => login.Close());
+            CardMemory.Save("");
         }
     }
 
