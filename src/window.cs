@@ -81,7 +81,7 @@ sealed partial class Window:Form{
  async Task ApplyDesktopPreferences(int revision){
   try{
    DesktopPreferencesSnapshot snapshot=await Task.Run(ReadSavedPreferences).ConfigureAwait(true);
-   if(closing||revision!=preferencesRevision)return;
+   if(closing||demo||revision!=preferencesRevision)return;
    applyingPreferences=true;
    try{
     if(snapshot.SaveFolder!="")saveFolder=snapshot.SaveFolder;
