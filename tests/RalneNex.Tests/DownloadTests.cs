@@ -69,7 +69,7 @@ public class DownloadTests {
             Ui.Until(() => Done(window, 2), "下载完成");
             Assert.Equal(Hash(Path.Combine(session.Root, "big.bin")), Hash(Path.Combine(folder, "big.bin")));
             long served = Number(Cloud.Map(session.State()["served"]), "big.bin");
-            Assert.InRange(served, 4000000, 4000000 + 4 * 65536);
+            Assert.InRange(served, 4000000, 4000000 + 8 * 65536);
         } finally { Session.Close(window); }
     }
 

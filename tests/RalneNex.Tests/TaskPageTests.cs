@@ -34,7 +34,7 @@ public class TaskPageTests {
         var session = new Session(Cloud.Body("a.bin", 1000000, "done.txt", "hello"), "max_connections", 1, "throttle", 250000);
         var window = Start(session, 2, 2, "a.bin", "done.txt");
         try {
-            Ui.Until(() => Job(window, "done.txt").State == "已完成" && Job(window, "a.bin").Received > 100000, "开始下载");
+            Ui.Until(() => Job(window, "done.txt").State == "已完成" && Job(window, "a.bin").Received > 300000, "开始下载");
             SelectJob(window, "a.bin");
             Ui.Click(window, "暂停");
             Ui.Until(() => Job(window, "a.bin").State == "已暂停" && Job(window, "a.bin").Cancel == null, "暂停");
@@ -44,7 +44,8 @@ public class TaskPageTests {
             Ui.Click(window, "重试");
             Assert.Equal("正在刷新选中文件的连接，其他下载继续…", Status(window));
             Ui.Until(() => Job(window, "a.bin").State == "已完成", "完成");
-            Assert.InRange(Served(session, "a.bin"), 1000000, 1000000 + 3 * 65536);
+            // Resumed twice from the data on disk: only what was in flight at each stop comes again.
+            Assert.InRange(Served(session, "a.bin"), 1000000, 1000000 + 200000);
             SelectJob(window, "done.txt");
             Ui.Press(window, "重新下载");
             Ui.Answer(Ui.Dialog("从头下载"), DialogResult.Yes);
