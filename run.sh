@@ -38,9 +38,11 @@ case "${1:-test}" in
   test)
     setup; stand_in
     runner=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
+    set +e
     timeout 3600 xvfb-run -a -s "$screen" mono "$runner" tests/RalneNex.Tests/bin/Release/net48/RalneNex.Tests.dll \
       -parallel none -noshadow -noappdomain "${@:2}" | tee "$STUB_HOME/tests.log"
     status=${PIPESTATUS[0]}
+    set -e
     sed -nE 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/p' "$STUB_HOME/tests.log" | tail -1 |
       { read -r total errors failed skipped; echo "$((total - failed - skipped)) passed, $((failed + errors)) failed, $skipped skipped"; }
     exit "$status" ;;
