@@ -29,14 +29,10 @@ public class DownloadTests {
         string folder = Session.Downloads(2);
         var window = session.Open(2, folder);
         try {
-            Session.Check(window, "课程");
-            Ui.Press(window, "下载所选");
-            Ui.Click(Ui.Dialog("Browse For Folder"), "OK");
+            Session.Download(window, "课程");
             Ui.Until(() => Done(window, 4), "目录下载完成");
             Ui.Click(window, "我的空间");
-            Session.Check(window, "single.pdf");
-            Ui.Press(window, "下载所选");
-            Ui.Click(Ui.Dialog("Save As"), "Save");
+            Session.Download(window, "single.pdf");
             Ui.Until(() => Done(window, 5), "单文件下载完成");
             foreach (var job in Jobs(window)) {
                 string source = Path.Combine(session.Root, job.Directory.TrimStart('/'));
@@ -63,9 +59,7 @@ public class DownloadTests {
         string folder = Session.Downloads(1);
         var window = session.Open(2, folder);
         try {
-            Session.Check(window, "big.bin", "other.bin");
-            Ui.Press(window, "下载所选");
-            Ui.Click(Ui.Dialog("Browse For Folder"), "OK");
+            Session.Download(window, "big.bin", "other.bin");
             Ui.Until(() => Done(window, 2), "下载完成");
             Assert.Equal(Hash(Path.Combine(session.Root, "big.bin")), Hash(Path.Combine(folder, "big.bin")));
             long served = Number(Cloud.Map(session.State()["served"]), "big.bin");
@@ -80,9 +74,7 @@ public class DownloadTests {
         string folder = Session.Downloads(2);
         var window = session.Open(1, folder);
         try {
-            Session.Check(window, "broken.bin");
-            Ui.Press(window, "下载所选");
-            Ui.Click(Ui.Dialog("Save As"), "Save");
+            Session.Download(window, "broken.bin");
             Ui.Until(() => Jobs(window).Length == 1 && Jobs(window)[0].State == "失败", "失败", 40);
             Assert.Equal(3, Jobs(window)[0].Failures);
             Ui.Until(() => Number(Cloud.Map(session.State()["usage"]), "failed_files") == 1, "失败上报");

@@ -138,6 +138,15 @@ sealed class Session {
         Ui.Do(() => { foreach (ListViewItem item in Ui.Get<ListView>(window, "files").Items) item.Checked = names.Contains(item.Text); });
     }
 
+    // Ticks the names and 下载所选: one file goes through the save dialog, more through the folder dialog.
+    public static void Download(Window window, params string[] names) {
+        Check(window, names);
+        bool single = names.Length == 1 && Ui.Call(() => Ui.Get<ListView>(window, "files").Items.Cast<ListViewItem>()
+            .Any(i => i.Text == names[0] && !(bool)Cloud.Map(i.Tag)["is_dir"]));
+        Ui.Press(window, "下载所选");
+        if (single) Ui.Click(Ui.Dialog("Save As"), "Save"); else Ui.Click(Ui.Dialog("Browse For Folder"), "OK");
+    }
+
     public static void Close(Form window) {
         Ui.Do(() => { foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray()) dialog.DialogResult = DialogResult.Cancel; });
         Ui.Do(() => window.Close());

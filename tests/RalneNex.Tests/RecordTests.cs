@@ -13,9 +13,7 @@ public class RecordTests {
         string record = Session.Local("queue-" + session.Card + ".json");
         string folder = Session.Downloads(2);
         var window = session.Open(2, folder);
-        Session.Check(window, "r.bin", "s.txt");
-        Ui.Press(window, "下载所选");
-        Ui.Click(Ui.Dialog("Browse For Folder"), "OK");
+        Session.Download(window, "r.bin", "s.txt");
         Ui.Until(() => File.Exists(record) && File.ReadAllText(record).Contains("r.bin"), "下载中写入记录");
         Ui.Until(() => Job(window, "s.txt").State == "已完成" && Job(window, "r.bin").Received > 0, "下载进行中");
         Session.Close(window);

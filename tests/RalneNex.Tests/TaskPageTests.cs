@@ -22,9 +22,7 @@ public class TaskPageTests {
     // Opens the window, downloads the named items into a new folder and shows 下载任务.
     static Window Start(Session session, int parallel, int rows, params string[] names) {
         var window = session.Open(rows, Session.Downloads(parallel));
-        Session.Check(window, names);
-        Ui.Press(window, "下载所选");
-        Ui.Click(Ui.Dialog("Browse For Folder"), "OK");
+        Session.Download(window, names);
         Ui.Until(() => Ui.Get<DesktopJobQueue>(window, "queue").Count > 0, "加入下载");
         return window;
     }
