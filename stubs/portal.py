@@ -445,12 +445,12 @@ class Handler(BaseHTTPRequestHandler):
                 if cut:
                     self.close_connection = True
                     return
+                if throttle:  # paced before the block, so that the request ends with its last byte
+                    time.sleep(max(0.0, began + sent / throttle - time.monotonic()))
                 self.wfile.write(block)
                 left, sent = left - len(block), sent + len(block)
                 with lock:
                     session["served"][name] = session["served"].get(name, 0) + len(block)
-                if throttle:
-                    time.sleep(max(0.0, began + sent / throttle - time.monotonic()))
 
 
 def main():

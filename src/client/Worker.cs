@@ -221,13 +221,14 @@ internal static class Worker
 					if (stalls >= 3) throw new CloudError("下载连接中断", 0);
 				}
 			};
-			Task[] tasks = segments.Where(s => s.Next < s.End).Select(segment => Task.Run(delegate
+			// Each connection blocks on its stream: it gets a thread of its own, not one of the pool's.
+			Task[] tasks = segments.Where(s => s.Next < s.End).Select(segment => Task.Factory.StartNew(delegate
 			{
 				change(1);
 				try { fetch(segment); }
 				catch { stopSegments.Cancel(); throw; }
 				finally { change(-1); }
-			})).ToArray();
+			}, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default)).ToArray();
 			try { Task.WaitAll(tasks); }
 			catch (AggregateException error)
 			{

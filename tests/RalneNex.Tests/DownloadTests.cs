@@ -25,7 +25,7 @@ public class DownloadTests {
     [Fact]
     public void FolderAndSingleFileDownloadInParallelWithTheTicketsConnections() {
         var session = new Session(Cloud.Body("课程/第一章/readme.txt", 300000, "课程/第二章/readme.txt", 200000, "课程/video.bin", 3000000,
-            "课程/notes.txt", 100000, "single.pdf", 500000), "max_connections", 3, "throttle", 1000000);
+            "课程/notes.txt", 100000, "single.pdf", 500000), "max_connections", 3, "throttle", 300000);
         string folder = Session.Downloads(2);
         var window = session.Open(2, folder);
         try {
