@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # bash run.sh test   installs what is missing, builds, starts the service stand-in and runs the tests under Xvfb
-# bash run.sh start  the same set-up, then starts the program (under xvfb-run where there is no display)
+# bash run.sh start  the same set-up, then starts the program (on Xvfb with openbox where there is no display)
 set -euo pipefail
 cd "$(dirname "$0")"
 export STUB_HOME=${STUB_HOME:-/var/lib/ralnenex-stub}
@@ -8,7 +8,7 @@ screen="-screen 0 1600x1000x24"
 
 setup() {
   local need="" p
-  for p in mono-devel xvfb xauth fonts-wqy-microhei ca-certificates-mono openssl python3 curl; do
+  for p in mono-devel xvfb xauth openbox fonts-wqy-microhei ca-certificates-mono openssl python3 curl; do
     dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
   done
   if [ -n "$need" ]; then
@@ -34,12 +34,17 @@ stand_in() {
   echo "the service stand-in did not start: $STUB_HOME/portal.log" >&2; return 1
 }
 
+# Runs a command on a new Xvfb display with openbox, as on a desktop: the window manager makes a shown window the active form.
+desktop() {
+  xvfb-run -a -s "$screen" bash -c 'openbox >/dev/null 2>&1 & sleep 1; exec "$@"' desktop "$@"
+}
+
 case "${1:-test}" in
   test)
     setup; stand_in
     runner=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
     set +e
-    timeout 3600 xvfb-run -a -s "$screen" mono "$runner" tests/RalneNex.Tests/bin/Release/net48/RalneNex.Tests.dll \
+    desktop timeout 3600 mono "$runner" tests/RalneNex.Tests/bin/Release/net48/RalneNex.Tests.dll \
       -parallel none -noshadow -noappdomain "${@:2}" | tee "$STUB_HOME/tests.log"
     status=${PIPESTATUS[0]}
     set -e
@@ -49,6 +54,6 @@ case "${1:-test}" in
   start)
     setup; stand_in
     exe=bin/Release/net48/RalneNex.exe
-    if [ -n "${DISPLAY:-}" ]; then exec mono $exe; else exec xvfb-run -a -s "$screen" mono $exe; fi ;;
+    if [ -n "${DISPLAY:-}" ]; then exec mono $exe; else desktop mono $exe; fi ;;
   *) echo "usage: bash run.sh test|start" >&2; exit 2 ;;
 esac

@@ -134,7 +134,7 @@ partial class Window {
     }
     void RenderDirtyJobs() {
         if (closing || IsDisposed) return;
-        if (!jobs.Visible || WindowState == System.Windows.Forms.FormWindowState.Minimized || (!ContainsFocus && !demo)) {
+        if (!jobs.Visible || WindowState == System.Windows.Forms.FormWindowState.Minimized || (ActiveForm != this && !demo)) {
             Interlocked.Exchange(ref jobsDirty, 1);
             return;
         }

@@ -30,10 +30,12 @@ public class DownloadTests {
         var window = session.Open(2, folder);
         try {
             Session.Download(window, "课程");
+            Ui.Until(() => Session.Rows(window).Any(r => r.EndsWith("% 下载中") && !r.StartsWith("0.0%")), "任务行显示进度");
             Ui.Until(() => Done(window, 4), "目录下载完成");
             Ui.Click(window, "我的空间");
             Session.Download(window, "single.pdf");
             Ui.Until(() => Done(window, 5), "单文件下载完成");
+            Ui.Until(() => Session.Rows(window).Count(r => r == "100% 已完成") == 5, "任务行已完成");
             foreach (var job in Jobs(window)) {
                 string source = Path.Combine(session.Root, job.Directory.TrimStart('/'));
                 Assert.Equal(Hash(source), job.Hash);

@@ -147,10 +147,18 @@ sealed class Session {
         if (single) Ui.Click(Ui.Dialog("Save As"), "Save"); else Ui.Click(Ui.Dialog("Browse For Folder"), "OK");
     }
 
+    // The 进度 and 状态 columns of the task rows as the window draws them, e.g. "100% 已完成".
+    public static string[] Rows(Window window) {
+        return Ui.Call(() => {
+            var jobs = Ui.Get<ListView>(window, "jobs");
+            return Enumerable.Range(0, jobs.VirtualListSize).Select(i => jobs.Items[i].SubItems[3].Text + " " + jobs.Items[i].SubItems[6].Text).ToArray();
+        });
+    }
+
     public static void Close(Form window) {
         Ui.Do(() => { foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray()) dialog.DialogResult = DialogResult.Cancel; });
-        Ui.Do(() => window.Close());
-        Ui.Until(() => window.IsDisposed, "窗口关闭");
+        // Mono ignores a Close while a modal dialog is still the active form, as one just answered can be for a moment.
+        Ui.Until(() => { if (!window.IsDisposed) window.Close(); return window.IsDisposed; }, "窗口关闭");
     }
 
     public static string Local(string file) {

@@ -37,13 +37,13 @@ public class ProgramTests {
             Ui.Answer(Ui.Dialog("联系续费"), DialogResult.OK);
             Assert.Equal(Refusal, Ui.Call(() => feedback.Text));
             Assert.Null(Ui.Call(() => login.Authorization));
-            Ui.Do(() => login.Close());
+            Session.Close(login);
             login = Ui.Call(() => { var w = new LoginWindow(); w.Show(); return w; });
             Ui.Until(() => Ui.Get<TextBox>(login, "key").Text == "YL-TEST-0001" || Ui.Get<Label>(login, "feedback").Text == Refusal, "记住的卡密");
             Ui.Answer(Ui.Dialog("联系续费"), DialogResult.OK);
         } finally {
             AnnouncementService.Suppress = true;
-            Ui.Do(() => login.Close());
+            Session.Close(login);
             CardMemory.Save("");
         }
     }

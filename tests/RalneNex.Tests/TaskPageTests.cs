@@ -36,9 +36,11 @@ public class TaskPageTests {
             SelectJob(window, "a.bin");
             Ui.Click(window, "暂停");
             Ui.Until(() => Job(window, "a.bin").State == "已暂停" && Job(window, "a.bin").Cancel == null, "暂停");
+            Ui.Until(() => Session.Rows(window).Any(r => r.EndsWith("% 已暂停")), "任务行已暂停");
             Assert.True(File.Exists(Job(window, "a.bin").Path + ".part"));
             Ui.Click(window, "继续");
             Ui.Until(() => Job(window, "a.bin").State == "下载中" && Job(window, "a.bin").Cancel != null, "继续");
+            Ui.Until(() => Session.Rows(window).Any(r => r.EndsWith("% 下载中")), "任务行继续");
             Ui.Click(window, "重试");
             Assert.Equal("正在刷新选中文件的连接，其他下载继续…", Status(window));
             Ui.Until(() => Job(window, "a.bin").State == "已完成", "完成");
