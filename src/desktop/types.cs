@@ -90,7 +90,7 @@ static class DesktopQueueStore {
     }
 
     public static void SavePreferences(string path, DesktopPreferencesSnapshot settings) {
-        if (settings == null || settings.ParallelFiles < 1 || settings.ParallelFiles > 4 || !Rooted(settings.SaveFolder)) throw new IOException("下载设置无效，未写入文件。");
+        if (settings == null || settings.ParallelFiles < 1 || settings.ParallelFiles > 4 || (!string.IsNullOrEmpty(settings.SaveFolder) && !Rooted(settings.SaveFolder))) throw new IOException("下载设置无效，未写入文件。");
         AtomicWrite(path, Cloud.Json.Serialize(Cloud.Body("save_folder", settings.SaveFolder, "parallel_files", settings.ParallelFiles)));
     }
 

@@ -11,6 +11,9 @@ public class WindowTests {
     public void SettingsKeepTheFolderAndFilesAtOnceAndMeasureTheNetwork() {
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "yl-settings-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(folder, "chosen"));
+        // With no folder chosen yet, the number of files at once is still written.
+        DesktopQueueStore.SavePreferences(Session.Local("preferences.json"), new DesktopPreferencesSnapshot { ParallelFiles = 3 });
+        Assert.Equal(3, DesktopQueueStore.LoadPreferences(Session.Local("preferences.json")).ParallelFiles);
         DesktopQueueStore.SavePreferences(Session.Local("preferences.json"), new DesktopPreferencesSnapshot { SaveFolder = folder, ParallelFiles = 2 });
         var session = new Session(Cloud.Body("a.txt", "a"));
         var window = session.Open(1);
