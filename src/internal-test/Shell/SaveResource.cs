@@ -127,7 +127,7 @@ internal sealed class SaveResourceDialog : Form
     async Task ReadShare()
     {
         string raw = source.Text, extraction = code.Text.Trim();
-        selected.Clear();
+        selected.Clear(); foreach (ListViewItem item in list.Items) item.Checked = false;
         await Execute(delegate(CancellationToken ct) { return Cloud.Api("card.submit", Cloud.Body("source", raw, "code", extraction, "request_key", Guid.NewGuid().ToString("N")), token, ct); }, Render);
     }
     async Task Browse(string directory, int page)
