@@ -260,8 +260,8 @@ static class Program {
                         "id", Cloud.Text(session, "id"),
                         "directory", Cloud.Text(child, "path"), "page", 1), token);
                 }
-                Dictionary<string, object> selected = Cloud.Map(
-                    ((IList)session["manifest"])[0]);
+                Dictionary<string, object> selected = ((IList)session["manifest"])
+                    .Cast<object>().Select(Cloud.Map).First(item => !(bool)item["is_dir"]);
                 Dictionary<string, object> ticket = Cloud.Api("card.ticket", Cloud.Body(
                     "id", Cloud.Text(session, "id"),
                     "file_id", Cloud.Text(selected, "id")), token);
