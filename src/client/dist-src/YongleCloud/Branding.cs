@@ -2,12 +2,19 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 internal static class Brand {
+    [DllImport("user32.dll")] static extern bool DestroyIcon(IntPtr handle);
+
+    // The clone keeps its own copy; the handle GetHicon made is destroyed where it is a Windows icon handle.
     public static Icon WindowIcon() {
-        using (Bitmap bitmap = Image(48))
-            return (Icon)Icon.FromHandle(bitmap.GetHicon()).Clone();
+        using (Bitmap bitmap = Image(48)) {
+            IntPtr handle = bitmap.GetHicon();
+            try { using (Icon icon = Icon.FromHandle(handle)) return (Icon)icon.Clone(); }
+            finally { if (Environment.OSVersion.Platform == PlatformID.Win32NT) DestroyIcon(handle); }
+        }
     }
 
     public static Bitmap Image(int size) {
