@@ -57,7 +57,7 @@ sealed partial class Window:Form{
  async void OpenItemLocation(){
   QueueJob job=Selected();if(job==null)return;
   string path=job.Path;SetStatus("正在打开文件位置…");
-  try{if(!await Task.Run(()=>{if(!fileExists(path))return false;Process.Start(new ProcessStartInfo("explorer.exe","/select,\""+path+"\""){UseShellExecute=true});return true;})&&!closing)SetStatus("本地文件不存在，可能已移动或删除。",true);}
+  try{if(!await Task.Run(()=>{if(!fileExists(path))return false;Process.Start(new ProcessStartInfo("explorer.exe","/select,\""+path+"\""){UseShellExecute=true})?.Dispose();return true;})&&!closing)SetStatus("本地文件不存在，可能已移动或删除。",true);}
   catch(Exception ex){if(!closing)SetStatus("打开位置失败："+ex.Message,true);}
  }
  async void Logout(){
