@@ -35,7 +35,7 @@ internal class SupportDialog : Form
 				Bitmap bitmap = await Task.Run(delegate { return ClientSupport.Image(url); });
 				if (IsDisposed) { bitmap.Dispose(); return; }
 				PictureBox picture = new PictureBox();
-				picture.Image = bitmap; picture.Width = contentWidth;
+				picture.Image = bitmap; picture.Width = contentWidth; picture.Disposed += delegate { bitmap.Dispose(); };
 				picture.Height = Math.Min(420, Math.Max(140, bitmap.Height * contentWidth / Math.Max(1, bitmap.Width)));
 				picture.SizeMode = PictureBoxSizeMode.Zoom;
 				content.Controls.Add(picture); content.Controls.SetChildIndex(picture, 0);
