@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -222,10 +223,12 @@ internal static class Worker
 				}
 			};
 			// Each connection blocks on its stream: it gets a thread of its own, not one of the pool's.
-			Task[] tasks = segments.Where(s => s.Next < s.End).Select(segment => Task.Factory.StartNew(delegate
+			// At most count connections: resumed ranges beyond that wait for a free one.
+			ConcurrentQueue<Segment> open = new ConcurrentQueue<Segment>(segments.Where(s => s.Next < s.End));
+			Task[] tasks = Enumerable.Range(0, Math.Min(Math.Max(1, count), open.Count)).Select(_ => Task.Factory.StartNew(delegate
 			{
 				change(1);
-				try { fetch(segment); }
+				try { Segment segment; while (open.TryDequeue(out segment)) fetch(segment); }
 				catch { stopSegments.Cancel(); throw; }
 				finally { change(-1); }
 			}, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default)).ToArray();
