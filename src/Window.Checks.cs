@@ -62,11 +62,11 @@ public int VerifySettingsDesign()
     }
     finally
     {
-        prepareOriginalSettings(originalParallelCount, originalPath);
+        RestoreOriginalSettings(originalParallelCount, originalPath);
         Switch(0);
     }
 }
-void prepareOriginalSettings(int count, string path)
+void RestoreOriginalSettings(int count, string path)
 {
     parallelOptions[count - 1].Checked = true;
     settingsFolderEntry.Text = path;
@@ -400,8 +400,8 @@ public Dictionary<string, object> ProbePlan(Dictionary<string, object> cfg)
 {
     throw new Exception("新版计划验证请使用我的空间接口。");
 }
-void update_AnyClick(object sender, EventArgs e) { ShowNetworkSpeed(); }
-void tick_Tick(object sender, EventArgs e)
+void networkTest_Click(object sender, EventArgs e) { ShowNetworkSpeed(); }
+void jobFrames_Tick(object sender, EventArgs e)
 {
     if (Interlocked.Exchange(ref jobsDirty, 0) != 0) RenderDirtyJobs();
     if (pages[1].Visible && summaryDelay.ElapsedMilliseconds >= 1000) UpdateTransferSummary();
@@ -420,11 +420,11 @@ void migrationTimer_Tick(object sender, EventArgs eventArgs)
         StartQueue();
     }
 }
-void queueFlushTimer_Tick(object sender, EventArgs eventArgs)
+void form_Activated(object sender, EventArgs eventArgs)
 {
     if (pages[1].Visible) RenderDirtyJobs();
 }
-void form_Load(object s, EventArgs e)
+void form_Shown(object s, EventArgs e)
 {
     if (!demo)
     {
@@ -442,7 +442,7 @@ void form_Closing(object s, FormClosingEventArgs e)
         AppClosing(s, e);
     }
 }
-void closed(object s, FormClosedEventArgs e)
+void form_Closed(object s, FormClosedEventArgs e)
 {
     // Cross-thread completions can still race UI teardown; never leave a connection open.
     CancelOperations();
@@ -486,7 +486,7 @@ object CaptureQueue()
 void LoadQueue()
 {
     if (queueLoading || closing) return;
-    // A direct Restore call must not restore before login supplies the queue owner.
+    // A direct LoadQueue call must not restore before login supplies the queue owner.
     string owner = pendingQueueOwner != "" ? pendingQueueOwner : queueOwner;
     if (owner == "" || !System.Text.RegularExpressions.Regex.IsMatch(owner, "^[a-f0-9]{32}$")) return;
     queueLoading = true;

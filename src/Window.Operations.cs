@@ -93,7 +93,7 @@ internal sealed partial class Window : Form {
                 SaveQueue();
                 Post(() => { if (epoch != authEpoch || closing) return; RenderJobs(); SetStatus("已加入下载清单：" + seen.Count + " / " + total + "，可继续浏览目录", false); StartQueue(); });
                 if (!(bool)page["has_more"]) { if (seen.Count != total) throw new Exception("下载清单尚未完整"); break; }
-                int next2 = Convert.ToInt32(page["next_cursor"]); if (next2 <= next || next2 != seen.Count) throw new Exception("下载清单分页未推进"); next = next2;
+                int nextCursor = Convert.ToInt32(page["next_cursor"]); if (nextCursor <= next || nextCursor != seen.Count) throw new Exception("下载清单分页未推进"); next = nextCursor;
             }
         }
         async void run() {
