@@ -34,7 +34,7 @@ internal static class ParallelQueue
         {
             var e = ex.Flatten().InnerExceptions;
             throw System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<CloudError>(e), x => x.Status == 401) ??
-                (System.Exception)System.Linq.Enumerable.First(e);
+                System.Linq.Enumerable.First(e);
         }
     }
 
@@ -67,7 +67,7 @@ internal static class ParallelQueue
         {
             var errors = ex.Flatten().InnerExceptions;
             throw System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<CloudError>(errors), x => x.Status == 401) ??
-                (System.Exception)System.Linq.Enumerable.First(errors);
+                System.Linq.Enumerable.First(errors);
         }
     }
 

@@ -60,7 +60,7 @@ internal sealed class SaveResourceDialog : Form
         Put(message, 22, 471, 696, 30);
         Put(Theme.Label("文件较多时扫描需要一些时间，请耐心等待扫描完成。", 9F, Theme.Muted, false), 22, 504, 696, 20);
         Put(confirm = new ActionButton { Text = "导入到我的空间", Primary = true }, 504, 534, 214, 35);
-        ActionButton close = new ActionButton { Text = "取消" }; Put(close, 374, 534, 114, 35); close.Text = "关闭"; close.Click += (s, e) => Close();
+        ActionButton close = new ActionButton { Text = "关闭" }; Put(close, 374, 534, 114, 35); close.Click += (s, e) => Close();
         read.Click += async (s, e) => await ReadShare();
         confirm.Click += async (s, e) => await Save();
         up.Click += async (s, e) => await Browse("", 1);

@@ -46,9 +46,8 @@ public int VerifySettingsDesign()
                 throw new Exception("同时下载文件数的单选状态或键盘焦点异常");
         }
         float[] scales = { 1f, 1.25f, 1.5f, 2f };
-        foreach (float unvalidated_scale in scales)
+        foreach (float scale in scales)
         {
-            float scale = unvalidated_scale;
             arrangeSettings(scale);
             CardPanel[] cards = settingsContent.Controls.OfType<CardPanel>().ToArray();
             if (cards.Length != 3 || cards.Any(card => card.Right > settingsContent.ClientSize.Width || card.Bottom > settingsContent.ClientSize.Height))
@@ -478,10 +477,10 @@ object CaptureQueue()
     {
         lock (job)
         {
-            return Cloud.Body(new object[] { "name", job.Name, "path", job.Path, "file_id", job.FileId, "directory", job.Directory, "size", job.Size, "received", job.Received, "state", job.State == "已完成" ? "已完成" : "已暂停", "hash", job.Hash, "generation", job.Generation });
+            return Cloud.Body("name", job.Name, "path", job.Path, "file_id", job.FileId, "directory", job.Directory, "size", job.Size, "received", job.Received, "state", job.State == "已完成" ? "已完成" : "已暂停", "hash", job.Hash, "generation", job.Generation);
         }
     }).ToArray();
-    return Cloud.Body(new object[] { "format", 2, "jobs", jobs, "reports", reportOutbox.Snapshot() });
+    return Cloud.Body("format", 2, "jobs", jobs, "reports", reportOutbox.Snapshot());
 }
 void LoadQueue()
 {
@@ -504,14 +503,14 @@ public void Preview()
     demo = true;
     token = "demo"; locked = false;
     quota.Text = "总容量 200 GB  ·  已用 3.2 GB  ·  剩余 196.8 GB";
-    fileQuota.Text = FileUsageText(Cloud.Body(new object[] { "file_count", 1018, "file_limit", 20000 }));
+    fileQuota.Text = FileUsageText(Cloud.Body("file_count", 1018, "file_limit", 20000));
     license.Text = "界面演示 · 示例数据 · 3 小时授权";
     capacityTrack.Value = 2;
     folders["/学习资料"] = "学习资料"; RenderTree();
     var items = new Dictionary<string, object>[] {
-        Cloud.Body(new object[] { "name", "课程视频", "is_dir", true, "id", "1", "path", "/课程视频", "size", 0 }),
-        Cloud.Body(new object[] { "name", "产品说明.pdf", "is_dir", false, "id", "2", "path", "/产品说明.pdf", "size", 12389666 }),
-        Cloud.Body(new object[] { "name", "使用教程.mp4", "is_dir", false, "id", "3", "path", "/使用教程.mp4", "size", 525543623 })};
+        Cloud.Body("name", "课程视频", "is_dir", true, "id", "1", "path", "/课程视频", "size", 0),
+        Cloud.Body("name", "产品说明.pdf", "is_dir", false, "id", "2", "path", "/产品说明.pdf", "size", 12389666),
+        Cloud.Body("name", "使用教程.mp4", "is_dir", false, "id", "3", "path", "/使用教程.mp4", "size", 525543623)};
     foreach (var d in items)
     {
         ListViewItem row = new ListViewItem(Cloud.Text(d, "name"), Brand.FileIcon(d)) { Tag = d };

@@ -17,7 +17,7 @@ partial class Window {
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(job.Path));
             Func<Dictionary<string,object>> ticket = delegate {
                 SetDownloadPhase(job, "准备链接", "", 0);
-                Dictionary<string,object> value = Cloud.Body(new object[] { "file_id", job.FileId, "path", job.Directory ?? "", "expected_size", job.Size });
+                Dictionary<string,object> value = Cloud.Body("file_id", job.FileId, "path", job.Directory ?? "", "expected_size", job.Size);
                 Dictionary<string,object> result = Cloud.SpaceTicket(value, key, cancel, () => SetDownloadPhase(job, "准备链接", "", 0), (error, seconds) => SetDownloadPhase(job, error.Status == 429 ? "限流等待" : "服务等待", error.Message, seconds));
                 job.Receipt = Cloud.Text(result, "receipt_id");
                 if (job.Generation != "") result["identity"] = Cloud.Text(result, "identity") + ":" + job.Generation;
@@ -91,7 +91,7 @@ partial class Window {
     }
     void ReportFailure(QueueJob job, string key, System.Threading.CancellationToken token) {
         if (string.IsNullOrEmpty(job.Receipt) || token.IsCancellationRequested) return;
-        try { Cloud.Api("card.report", Cloud.Body(new object[] { "receipt_id", job.Receipt, "state", "failed", "bytes", Math.Min(job.Size, Math.Max(0L, job.Received)) }), key, token, null); } catch {}
+        try { Cloud.Api("card.report", Cloud.Body("receipt_id", job.Receipt, "state", "failed", "bytes", Math.Min(job.Size, Math.Max(0L, job.Received))), key, token, null); } catch {}
     }
     QueueJob Selected() {
         return jobs.SelectedIndices.Count == 0 ? null : visibleJobs.ElementAtOrDefault(jobs.SelectedIndices[0]);

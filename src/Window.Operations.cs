@@ -84,7 +84,7 @@ internal sealed partial class Window : Form {
                 int declared = Convert.ToInt32(page["total_files"]); string nextPlan = Cloud.Text(page, "plan_token");
                 if (declared < 0 || declared > 20000 || (total >= 0 && total != declared) || (plan != "" && plan != nextPlan)) throw new Exception("下载清单已变化，请重新选择；已加入的文件会保留");
                 total = declared; plan = nextPlan;
-                var rows = page["files"]; var files = ((IEnumerable)rows).Cast<object>().Select(Cloud.Map).ToArray();
+                var files = ((IEnumerable)page["files"]).Cast<object>().Select(Cloud.Map).ToArray();
                 foreach (var file in files) if (!seen.Add(Cloud.Text(file, "id"))) throw new Exception("下载清单出现重复文件");
                 List<QueueJob> additions = DesktopDownloadPlan.Build(files, destination, single, queue.Select(j => j.Path));
                 ct.ThrowIfCancellationRequested();

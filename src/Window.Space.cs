@@ -189,8 +189,8 @@ sealed partial class Window:Form{
  }
  void SaveResource(){
   if(!Ready()||busy)return;
-  string key=token;var owner=key;string folder=current;var directories=folders;
-  using(var dialog=new SaveResourceDialog(owner,folder,directories,()=>token==key&&Ready(),queueOwner)){
+  string key=token;
+  using(var dialog=new SaveResourceDialog(key,current,folders,()=>token==key&&Ready(),queueOwner)){
   saveDialog=dialog;dialog.ShowDialog(this);saveDialog=null;
   if(dialog.Unauthorized&&token==key){Expire("授权已失效，请重新验证。");return;}
   if(dialog.Saved&&token==key&&!locked)LoadSpace(current,page);

@@ -12,32 +12,21 @@ internal static class AnnouncementService
 
 	public static async void ShowOnOpen(Form owner, string token, Func<bool> authorized)
 	{
-		Func<Dictionary<string, object>> run = null;
 		if (Suppress || !authorized()) return;
-		bool gate = false;
 		Task<Dictionary<string, object>> pending;
-		try
+		lock (Sync)
 		{
-			System.Threading.Monitor.Enter(Sync, ref gate);
 			if (shown) return;
-			if (request == null)
-			{
-				if (run == null) run = delegate { return Fetch(token); };
-				request = Task.Run(run);
-			}
+			if (request == null) request = Task.Run(delegate { return Fetch(token); });
 			pending = request;
 		}
-		finally { if (gate) System.Threading.Monitor.Exit(Sync); }
 		Dictionary<string, object> notice = await pending;
 		if (!authorized() || notice == null || owner.IsDisposed || owner.Disposing || !owner.Visible) return;
-		gate = false;
-		try
+		lock (Sync)
 		{
-			System.Threading.Monitor.Enter(Sync, ref gate);
 			if (shown) return;
 			shown = true;
 		}
-		finally { if (gate) System.Threading.Monitor.Exit(Sync); }
 		try { using (AnnouncementDialog dialog = new AnnouncementDialog(notice)) dialog.ShowDialog(owner); }
 		catch (InvalidOperationException) { }
 	}
