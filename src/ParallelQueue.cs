@@ -1,15 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 internal static class ParallelQueue
 {
     /// <summary>按并发位逐个补位，避免长文件拖住整批启动。</summary>
-    public static void Pump<T>(int count, System.Threading.CancellationToken token,
-        System.Func<System.Collections.Generic.ISet<T>, System.Collections.Generic.ISet<string>, T> take,
-        System.Func<T, string> destination, System.Action<T> action) where T : class
+    public static void Pump<T>(int count, CancellationToken token,
+        Func<ISet<T>, ISet<string>, T> take,
+        Func<T, string> destination, Action<T> action) where T : class
     {
-        if (count < 1 || count > 4) throw new System.ArgumentOutOfRangeException("count");
+        if (count < 1 || count > 4) throw new ArgumentOutOfRangeException("count");
         var gate = new object();
-        var active = new System.Collections.Generic.HashSet<T>();
-        var paths = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
-        var workers = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, count), n => System.Threading.Tasks.Task.Run(() =>
+        var active = new HashSet<T>();
+        var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var workers = Enumerable.Range(0, count).Select(n => Task.Run(() =>
         {
             while (true)
             {
@@ -22,27 +27,27 @@ internal static class ParallelQueue
                         job = take(active, paths);
                         if (job != null) { active.Add(job); paths.Add(destination(job)); break; }
                         if (active.Count == 0) return;
-                        System.Threading.Monitor.Wait(gate, 250);
+                        Monitor.Wait(gate, 250);
                     }
                 }
                 try { action(job); }
-                finally { lock (gate) { active.Remove(job); paths.Remove(destination(job)); System.Threading.Monitor.PulseAll(gate); } }
+                finally { lock (gate) { active.Remove(job); paths.Remove(destination(job)); Monitor.PulseAll(gate); } }
             }
-        })));
-        try { System.Threading.Tasks.Task.WaitAll(workers); }
-        catch (System.AggregateException ex)
+        })).ToArray();
+        try { Task.WaitAll(workers); }
+        catch (AggregateException ex)
         {
             var e = ex.Flatten().InnerExceptions;
-            throw System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<CloudError>(e), x => x.Status == 401) ??
-                System.Linq.Enumerable.First(e);
+            throw e.OfType<CloudError>().FirstOrDefault(x => x.Status == 401) ??
+                e.First();
         }
     }
 
-    public static void Run<T>(System.Collections.Generic.IList<T> jobs, int count, System.Threading.CancellationToken token,
-        System.Func<T, string> destination, System.Action<T> action)
+    public static void Run<T>(IList<T> jobs, int count, CancellationToken token,
+        Func<T, string> destination, Action<T> action)
     {
-        if (count < 1 || count > 4) throw new System.ArgumentOutOfRangeException("count");
-        var locks = new System.Collections.Generic.Dictionary<string, object>(System.StringComparer.OrdinalIgnoreCase);
+        if (count < 1 || count > 4) throw new ArgumentOutOfRangeException("count");
+        var locks = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         foreach (var job in jobs)
         {
             var path = destination(job);
@@ -50,7 +55,7 @@ internal static class ParallelQueue
         }
         try
         {
-            System.Threading.Tasks.Parallel.ForEach(jobs, new System.Threading.Tasks.ParallelOptions
+            Parallel.ForEach(jobs, new ParallelOptions
             {
                 MaxDegreeOfParallelism = count,
                 CancellationToken = token
@@ -63,11 +68,11 @@ internal static class ParallelQueue
                 }
             });
         }
-        catch (System.AggregateException ex)
+        catch (AggregateException ex)
         {
             var errors = ex.Flatten().InnerExceptions;
-            throw System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<CloudError>(errors), x => x.Status == 401) ??
-                System.Linq.Enumerable.First(errors);
+            throw errors.OfType<CloudError>().FirstOrDefault(x => x.Status == 401) ??
+                errors.First();
         }
     }
 
@@ -78,84 +83,84 @@ internal static class ParallelQueue
         {
             int active = 0, peak = 0;
             var gate = new object();
-            using (var barrier = new System.Threading.CountdownEvent(count))
+            using (var barrier = new CountdownEvent(count))
             {
-                Run(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Range(0, count)), count,
-                    System.Threading.CancellationToken.None, n => n.ToString(), n =>
+                Run(Enumerable.Range(0, count).ToList(), count,
+                    CancellationToken.None, n => n.ToString(), n =>
                     {
-                        lock (gate) { active++; peak = System.Math.Max(peak, active); }
+                        lock (gate) { active++; peak = Math.Max(peak, active); }
                         barrier.Signal();
-                        if (!barrier.Wait(10000)) throw new System.Exception("文件未并行启动");
+                        if (!barrier.Wait(10000)) throw new Exception("文件未并行启动");
                         lock (gate) active--;
                     });
             }
-            if (peak != count) throw new System.Exception("文件并发上限异常");
+            if (peak != count) throw new Exception("文件并发上限异常");
             passed++;
         }
         int writing = 0, maximum = 0;
-        Run(new[] { 0, 1, 2, 3 }, 4, System.Threading.CancellationToken.None, n => "same-file", n =>
+        Run(new[] { 0, 1, 2, 3 }, 4, CancellationToken.None, n => "same-file", n =>
         {
-            int value = System.Threading.Interlocked.Increment(ref writing);
-            maximum = System.Math.Max(maximum, value);
-            System.Threading.Thread.Sleep(10);
-            System.Threading.Interlocked.Decrement(ref writing);
+            int value = Interlocked.Increment(ref writing);
+            maximum = Math.Max(maximum, value);
+            Thread.Sleep(10);
+            Interlocked.Decrement(ref writing);
         });
-        if (maximum != 1) throw new System.Exception("同名目标被并发写入");
+        if (maximum != 1) throw new Exception("同名目标被并发写入");
         passed++;
-        using (var source = new System.Threading.CancellationTokenSource())
+        using (var source = new CancellationTokenSource())
         {
             source.Cancel();
             try
             {
-                Run(new[] { 1 }, 2, source.Token, n => "file", n => { throw new System.Exception("已取消队列仍启动"); });
-                throw new System.Exception("取消未生效");
+                Run(new[] { 1 }, 2, source.Token, n => "file", n => { throw new Exception("已取消队列仍启动"); });
+                throw new Exception("取消未生效");
             }
-            catch (System.OperationCanceledException) { passed++; }
+            catch (OperationCanceledException) { passed++; }
         }
-        var files = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, 8), i => new Fixture { Number = i }));
+        var files = Enumerable.Range(0, 8).Select(i => new Fixture { Number = i }).ToList();
         int fileActive = 0, filePeak = 0;
         var sync = new object();
-        using (var firstTwo = new System.Threading.CountdownEvent(2))
+        using (var firstTwo = new CountdownEvent(2))
         {
-            Pump(2, System.Threading.CancellationToken.None,
-                (System.Collections.Generic.ISet<Fixture> taken, System.Collections.Generic.ISet<string> paths) =>
-                    System.Linq.Enumerable.FirstOrDefault(files, f => f.Ready && !taken.Contains(f)), f => f.Number.ToString(), f =>
+            Pump(2, CancellationToken.None,
+                (ISet<Fixture> taken, ISet<string> paths) =>
+                    files.FirstOrDefault(f => f.Ready && !taken.Contains(f)), f => f.Number.ToString(), f =>
                     {
-                        int id = System.Threading.Interlocked.Increment(ref fileActive);
-                        lock (sync) filePeak = System.Math.Max(filePeak, id);
+                        int id = Interlocked.Increment(ref fileActive);
+                        lock (sync) filePeak = Math.Max(filePeak, id);
                         if (f.Number < 2)
                         {
                             firstTwo.Signal();
-                            if (!firstTwo.Wait(10000)) throw new System.Exception("动态队列没有并行启动");
+                            if (!firstTwo.Wait(10000)) throw new Exception("动态队列没有并行启动");
                         }
                         f.Runs++;
                         f.Ready = false;
-                        System.Threading.Interlocked.Decrement(ref fileActive);
+                        Interlocked.Decrement(ref fileActive);
                     });
         }
-        if (filePeak != 2 || System.Linq.Enumerable.Any(files, f => f.Runs != 1)) throw new System.Exception("动态文件队列并发或去重失败");
+        if (filePeak != 2 || files.Any(f => f.Runs != 1)) throw new Exception("动态文件队列并发或去重失败");
         passed++;
-        files = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, 4), i => new Fixture { Number = i }));
+        files = Enumerable.Range(0, 4).Select(i => new Fixture { Number = i }).ToList();
         fileActive = 0;
         filePeak = 0;
-        Pump(4, System.Threading.CancellationToken.None,
-            (System.Collections.Generic.ISet<Fixture> taken, System.Collections.Generic.ISet<string> paths) =>
-                paths.Contains("same") ? null : System.Linq.Enumerable.FirstOrDefault(files, f => f.Ready && !taken.Contains(f)), f => "same", f =>
+        Pump(4, CancellationToken.None,
+            (ISet<Fixture> taken, ISet<string> paths) =>
+                paths.Contains("same") ? null : files.FirstOrDefault(f => f.Ready && !taken.Contains(f)), f => "same", f =>
                 {
-                    filePeak = System.Math.Max(filePeak, System.Threading.Interlocked.Increment(ref fileActive));
-                    System.Threading.Thread.Sleep(10);
+                    filePeak = Math.Max(filePeak, Interlocked.Increment(ref fileActive));
+                    Thread.Sleep(10);
                     f.Ready = false;
-                    System.Threading.Interlocked.Decrement(ref fileActive);
+                    Interlocked.Decrement(ref fileActive);
                 });
-        if (filePeak != 1) throw new System.Exception("动态队列并发写入同一目标");
+        if (filePeak != 1) throw new Exception("动态队列并发写入同一目标");
         passed++;
-        files = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, 2), i => new Fixture { Number = i }));
-        using (var paused = new System.Threading.ManualResetEventSlim())
-        using (var resumed = new System.Threading.ManualResetEventSlim())
+        files = Enumerable.Range(0, 2).Select(i => new Fixture { Number = i }).ToList();
+        using (var paused = new ManualResetEventSlim())
+        using (var resumed = new ManualResetEventSlim())
         {
-            Pump(2, System.Threading.CancellationToken.None,
-                (System.Collections.Generic.ISet<Fixture> taken, System.Collections.Generic.ISet<string> paths) =>
-                    System.Linq.Enumerable.FirstOrDefault(files, f => f.Ready && !taken.Contains(f)), f => f.Number.ToString(), f =>
+            Pump(2, CancellationToken.None,
+                (ISet<Fixture> taken, ISet<string> paths) =>
+                    files.FirstOrDefault(f => f.Ready && !taken.Contains(f)), f => f.Number.ToString(), f =>
                     {
                         f.Runs++;
                         f.Ready = false;
@@ -164,12 +169,12 @@ internal static class ParallelQueue
                             if (f.Runs == 1) paused.Set(); else resumed.Set();
                             return;
                         }
-                        if (!paused.Wait(10000)) throw new System.Exception("等待暂停超时");
+                        if (!paused.Wait(10000)) throw new Exception("等待暂停超时");
                         files[0].Ready = true;
-                        if (!resumed.Wait(10000)) throw new System.Exception("另一任务下载时不能继续暂停文件");
+                        if (!resumed.Wait(10000)) throw new Exception("另一任务下载时不能继续暂停文件");
                     });
         }
-        if (files[0].Runs != 2 || files[1].Runs != 1) throw new System.Exception("独立继续下载失败");
+        if (files[0].Runs != 2 || files[1].Runs != 1) throw new Exception("独立继续下载失败");
         passed++;
         return passed;
     }

@@ -1,20 +1,23 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 partial class Window {
-    void DownloadJob(QueueJob job, string key, System.Threading.CancellationToken queueToken, System.Action<CloudError> cancelBatch) {
-        System.Threading.CancellationTokenSource source; bool retryLater;
+    void DownloadJob(QueueJob job, string key, CancellationToken queueToken, Action<CloudError> cancelBatch) {
+        CancellationTokenSource source; bool retryLater;
         lock (job) {
             if (job.Removed || job.State != "等待中") return;
-            source = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(queueToken);
+            source = CancellationTokenSource.CreateLinkedTokenSource(queueToken);
             job.Cancel = source; job.RetryRequested = false; job.Phase = "准备链接"; job.Error = ""; job.Receipt = ""; job.State = "下载中";
         }
-        System.Threading.CancellationToken cancel = source.Token; QueueRender(job);
+        CancellationToken cancel = source.Token; QueueRender(job);
         try {
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(job.Path));
+            Directory.CreateDirectory(Path.GetDirectoryName(job.Path));
             Func<Dictionary<string,object>> ticket = delegate {
                 SetDownloadPhase(job, "准备链接", "", 0);
                 Dictionary<string,object> value = Cloud.Body("file_id", job.FileId, "path", job.Directory ?? "", "expected_size", job.Size);
@@ -25,7 +28,7 @@ partial class Window {
                 return result;
             };
             Dictionary<string,object> transfer = Cloud.TransferObserved(ticket, job.Path, cancel,
-                (bytes, total, speed) => { System.Threading.Interlocked.Exchange(ref job.Received, bytes); job.Speed = speed; QueueRender(job); },
+                (bytes, total, speed) => { Interlocked.Exchange(ref job.Received, bytes); job.Speed = speed; QueueRender(job); },
                 count => { job.Connections = count; QueueRender(job); },
                 message => SetDownloadPhase(job, "准备链接", message, 0),
                 phase => { if (phase == "downloading") SetDownloadPhase(job, "下载中", "", 0); else if (phase == "verifying") SetDownloadPhase(job, "校验中", "", 0); else if (phase == "writing") SetDownloadPhase(job, "写入文件", "", 0); });
@@ -34,7 +37,7 @@ partial class Window {
                 job.Received = job.Size; job.Hash = Cloud.Text(transfer, "sha256"); job.Failures = 0; job.State = "已完成";
             }
             SaveQueue();
-        } catch (System.OperationCanceledException) {
+        } catch (OperationCanceledException) {
             lock (job) if (job.State != "已完成") job.State = !queueToken.IsCancellationRequested && job.RetryRequested && !job.Removed ? "等待中" : "已暂停";
         } catch (CloudError ex) {
             if (ex.Status == 401 || ex.Status == 503 && ex.Message.Contains("迁移")) {
@@ -44,7 +47,7 @@ partial class Window {
         } catch (Exception ex) {
             HandleDownloadError(job, ex, cancel, queueToken, key);
         } finally {
-            lock (job) { job.Phase = ""; System.Threading.Interlocked.Exchange(ref job.RetryAt, 0); job.Speed = 0; job.Connections = 0; job.Cancel = null; retryLater = job.State == "等待中" && !job.Removed; }
+            lock (job) { job.Phase = ""; Interlocked.Exchange(ref job.RetryAt, 0); job.Speed = 0; job.Connections = 0; job.Cancel = null; retryLater = job.State == "等待中" && !job.Removed; }
             source.Dispose(); if (retryLater) queue.Ready(job); QueueRender(job); SaveQueue();
         }
     }
@@ -52,18 +55,18 @@ partial class Window {
         lock (job) {
             if (job.State != "下载中" || job.Removed) return;
             job.Error = detail;
-            System.Threading.Interlocked.Exchange(ref job.RetryAt, seconds == 0 ? 0 : System.Diagnostics.Stopwatch.GetTimestamp() + seconds * System.Diagnostics.Stopwatch.Frequency);
+            Interlocked.Exchange(ref job.RetryAt, seconds == 0 ? 0 : Stopwatch.GetTimestamp() + seconds * Stopwatch.Frequency);
             job.Phase = phase;
             if (phase != "下载中") { job.Speed = 0; job.Connections = 0; }
         }
         QueueRender(job);
     }
-    bool AutoRetry(QueueJob job, string message, System.Threading.CancellationToken token) {
+    bool AutoRetry(QueueJob job, string message, CancellationToken token) {
         int delay;
         lock (job) {
             if (job.Removed || token.IsCancellationRequested || job.Failures >= 3) return false;
             delay = ++job.Failures;
-            System.Threading.Interlocked.Exchange(ref job.RetryAt, System.Diagnostics.Stopwatch.GetTimestamp() + delay * System.Diagnostics.Stopwatch.Frequency);
+            Interlocked.Exchange(ref job.RetryAt, Stopwatch.GetTimestamp() + delay * Stopwatch.Frequency);
             job.State = "重试等待";
             job.Error = "下载中断，正在自动重试 " + delay + "/3：" + message;
         }
@@ -75,7 +78,7 @@ partial class Window {
         }
         return true;
     }
-    void HandleDownloadError(QueueJob job, Exception error, System.Threading.CancellationToken token, System.Threading.CancellationToken queueToken, string key) {
+    void HandleDownloadError(QueueJob job, Exception error, CancellationToken token, CancellationToken queueToken, string key) {
         CloudError cloudError = error as CloudError;
         bool transient = cloudError != null
             && (cloudError.Status == 0
@@ -89,7 +92,7 @@ partial class Window {
         lock (job) { job.State = token.IsCancellationRequested ? (!queueToken.IsCancellationRequested && job.RetryRequested && !job.Removed ? "等待中" : "已暂停") : "失败"; job.Error = error.Message; }
         if (job.State == "失败") ReportFailure(job, key, token);
     }
-    void ReportFailure(QueueJob job, string key, System.Threading.CancellationToken token) {
+    void ReportFailure(QueueJob job, string key, CancellationToken token) {
         if (string.IsNullOrEmpty(job.Receipt) || token.IsCancellationRequested) return;
         try { Cloud.Api("card.report", Cloud.Body("receipt_id", job.Receipt, "state", "failed", "bytes", Math.Min(job.Size, Math.Max(0L, job.Received))), key, token, null); } catch {}
     }
@@ -100,14 +103,14 @@ partial class Window {
         lock (dirtyJobsGate) dirtyJobs.Add(job);
         Interlocked.Exchange(ref jobsDirty, 1);
     }
-    void UpdateJobRow(QueueJob job, System.Windows.Forms.ListViewItem item) {
+    void UpdateJobRow(QueueJob job, ListViewItem item) {
         string state = job.DisplayState; int retrySeconds = job.RetrySeconds; item.SubItems[1].Text = DownloadHierarchy.Label(job); item.SubItems[2].Text = Cloud.Size(job.Size);
         item.SubItems[3].Text = job.State == "已完成" ? "100%" : job.Size == 0 ? "—" : (100.0 * Interlocked.Read(ref job.Received) / job.Size).ToString("0.0") + "%";
         item.SubItems[4].Text = state == "下载中" && job.Speed > 0 ? Cloud.Size(job.Speed) + "/s" : "—";
         item.SubItems[5].Text = state == "下载中" && job.Connections > 0 ? job.Connections.ToString() : "—";
         item.SubItems[6].Text = retrySeconds > 0 ? state + " " + retrySeconds + "秒" : state;
         item.ToolTipText = "来源：" + DownloadHierarchy.Label(job) + "/" + job.Name + "\n保存到：" + job.Path + (job.Error == "" ? "" : "\n" + job.Error);
-        item.ForeColor = job.State == "失败" ? System.Drawing.Color.FromArgb(185, 57, 67) : Theme.Ink;
+        item.ForeColor = job.State == "失败" ? Color.FromArgb(185, 57, 67) : Theme.Ink;
     }
     void UpdateTransferSummary() {
         summaryDelay.Restart();
@@ -134,7 +137,7 @@ partial class Window {
     }
     void RenderDirtyJobs() {
         if (closing || IsDisposed) return;
-        if (!jobs.Visible || WindowState == System.Windows.Forms.FormWindowState.Minimized || (ActiveForm != this && !demo)) {
+        if (!jobs.Visible || WindowState == FormWindowState.Minimized || (ActiveForm != this && !demo)) {
             Interlocked.Exchange(ref jobsDirty, 1);
             return;
         }
@@ -155,10 +158,10 @@ partial class Window {
         }
         if (selectedChanged) UpdateJobActions();
     }
-    System.Windows.Forms.ListViewItem MakeJobRow(QueueJob job) {
-        System.Windows.Forms.ListViewItem item;
+    ListViewItem MakeJobRow(QueueJob job) {
+        ListViewItem item;
         if (rowCache.TryGetValue(job, out item)) return item;
-        item = new System.Windows.Forms.ListViewItem(job.Name ?? "") { Tag = job };
+        item = new ListViewItem(job.Name ?? "") { Tag = job };
         for (int i = 0; i < 6; i++) item.SubItems.Add("");
         UpdateJobRow(job, item);
         rowCache[job] = item;
@@ -185,7 +188,7 @@ partial class Window {
             if (directory != "") directories[directory] = directory.Substring(directory.LastIndexOf('/') + 1);
         }
         using (CloudFolderPicker picker = new CloudFolderPicker(directories, sourceDirectory, true))
-            if (picker.ShowDialog(this) == System.Windows.Forms.DialogResult.OK) ShowSourceDirectory(picker.SelectedDirectory);
+            if (picker.ShowDialog(this) == DialogResult.OK) ShowSourceDirectory(picker.SelectedDirectory);
     }
     void SourceFilterSameDirectory() {
         QueueJob selected = Selected();
@@ -216,20 +219,20 @@ partial class Window {
     void DeleteDirectoryRecords() {
         string directory = sourceDirectory;
         QueueJob[] tasks = CurrentDirectoryTasks();
-        if (tasks.Length == 0 || System.Windows.Forms.MessageBox.Show(this, "移除此目录及子目录的 " + tasks.Length + " 条任务记录？已下载文件与断点均会保留。", "移除目录任务", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Warning) != System.Windows.Forms.DialogResult.Yes) return;
+        if (tasks.Length == 0 || MessageBox.Show(this, "移除此目录及子目录的 " + tasks.Length + " 条任务记录？已下载文件与断点均会保留。", "移除目录任务", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
         if (directory == sourceDirectory && !locked) DeleteQueueRecords(tasks);
     }
     void DeleteJobs() { DeleteQueueRecords(jobs.SelectedIndices.Cast<int>().Where(i => i < visibleJobs.Length).Select(i => visibleJobs[i]).ToArray()); }
     void DeleteQueueRecords(QueueJob[] tasks) {
         if (tasks.Length == 0) return;
         foreach (QueueJob job in tasks) {
-            System.Threading.CancellationTokenSource cancel;
+            CancellationTokenSource cancel;
             lock (job) { job.Removed = true; job.RetryRequested = false; cancel = job.Cancel; job.State = "已暂停"; }
             CancelSource(cancel);
         }
         queue.Remove(tasks); SaveQueue(); RenderJobs(); SetStatus("已移除任务记录，本地已下载文件与断点仍保留。", false);
     }
-    static void CancelSource(System.Threading.CancellationTokenSource source) { if (source != null) try { source.Cancel(); } catch (ObjectDisposedException) {} }
+    static void CancelSource(CancellationTokenSource source) { if (source != null) try { source.Cancel(); } catch (ObjectDisposedException) {} }
     void ClearCompleted() {
         QueueJob[] removed = queue.Where(j => j.State == "已完成" && j.Cancel == null).ToArray();
         queue.Remove(removed); SaveQueue(); RenderJobs(); SetStatus("已清空 " + removed.Length + " 条已完成记录，本地文件保留。", false);
@@ -237,7 +240,7 @@ partial class Window {
     static bool CanPause(QueueJob job) { return job.State == "下载中" || job.State == "重试等待" || job.State == "等待中"; }
     static bool CanResume(QueueJob job) { return job.State == "已暂停" || job.State == "失败"; }
     void PauseJob(QueueJob job) {
-        System.Threading.CancellationTokenSource cancel;
+        CancellationTokenSource cancel;
         lock (job) {
             if (!CanPause(job)) return;
             job.RetryRequested = false; job.State = "已暂停"; cancel = job.Cancel;
@@ -275,7 +278,7 @@ partial class Window {
         QueueJob job = Selected();
         if (job == null) return;
         if (!QueueReady()) return;
-        System.Threading.CancellationTokenSource cancel;
+        CancellationTokenSource cancel;
         lock (job) { cancel = job.Cancel; if (cancel != null) job.RetryRequested = true; }
         if (cancel != null) {
             CancelSource(cancel);
@@ -290,7 +293,7 @@ partial class Window {
         if (!QueueReady()) return;
         if (job.Cancel != null) return;
         if (MessageBox.Show(this, "将重新下载选中文件，已有完整文件在成功校验后替换。", "从头下载",
-                System.Windows.Forms.MessageBoxButtons.YesNo) != System.Windows.Forms.DialogResult.Yes) return;
+                MessageBoxButtons.YesNo) != DialogResult.Yes) return;
         lock (job) { job.Generation = Guid.NewGuid().ToString("N"); job.Received = 0; job.Failures = 0; job.State = "等待中"; }
         queue.Ready(job); SaveQueue(); QueueRender(job); StartQueue();
     }
@@ -299,8 +302,8 @@ partial class Window {
         if (job == null) return;
         MessageBox.Show(this, "文件：" + job.Name + "\n状态：" + job.DisplayState + "\n来源：" + DownloadHierarchy.Label(job) + "\n保存位置：" + job.Path + "\n已下载：" + Cloud.Size(Interlocked.Read(ref job.Received)) + "\n" + job.Error + "\nSHA256：" + job.Hash, "任务详情");
     }
-    string DefaultFolder() { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"); }
-    string LocalPath(string file) { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalneNex", file); }
+    string DefaultFolder() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"); }
+    string LocalPath(string file) { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalneNex", file); }
     void LoadPreferences() { int revision = preferencesRevision; preferencesTask = ApplyDesktopPreferences(revision); }
     void SavePreferences() {
         if (applyingPreferences || demo) return;
