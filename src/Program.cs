@@ -94,7 +94,7 @@ static class Program {
             return;
         }
         if (args.Length >= 2 && args[0] == "--network-check") {
-            System.Collections.Generic.Dictionary<string, object> result = Cloud.Body(
+            Dictionary<string, object> result = Cloud.Body(
                 "status", "FAIL");
             try {
                 bool invalidRejected = false, cancelled = false;
@@ -129,7 +129,7 @@ static class Program {
             return;
         }
         if (args.Length >= 3 && args[0] == "--download-plan-check") {
-            System.Collections.Generic.Dictionary<string, object> result = Cloud.Body(
+            Dictionary<string, object> result = Cloud.Body(
                 "status", "FAIL");
             try {
                 Dictionary<string, object> request = Cloud.Json.Deserialize<
@@ -157,7 +157,7 @@ static class Program {
             return;
         }
         if (args.Length >= 3 && args[0] == "--plan-probe") {
-            System.Collections.Generic.Dictionary<string, object> result = Cloud.Body(
+            Dictionary<string, object> result = Cloud.Body(
                 "status", "FAIL");
             string token = "";
             try {
@@ -212,7 +212,7 @@ static class Program {
             return;
         }
         if (args.Length >= 2 && args[0] == "--self-test") {
-            System.Collections.Generic.Dictionary<string, object> result = Cloud.Body(
+            Dictionary<string, object> result = Cloud.Body(
                 "status", "FAIL");
             try {
                 using (Window window = new Window()) {
@@ -236,7 +236,7 @@ static class Program {
             return;
         }
         if (args.Length >= 3 && args[0] == "--probe") {
-            System.Collections.Generic.Dictionary<string, object> result = Cloud.Body(
+            Dictionary<string, object> result = Cloud.Body(
                 "status", "FAIL");
             string token = "";
             try {
@@ -291,7 +291,7 @@ static class Program {
             return;
         }
         if (args.Length >= 3 && args[0] == "--file-parallel-probe") {
-            System.Collections.Generic.Dictionary<string, object> result = Cloud.Body(
+            Dictionary<string, object> result = Cloud.Body(
                 "status", "FAIL");
             string token = "";
             try {
@@ -363,7 +363,7 @@ static class Program {
             return;
         }
         if (args.Length >= 3 && args[0] == "--space-probe") {
-            System.Collections.Generic.Dictionary<string, object> result = Cloud.Body(
+            Dictionary<string, object> result = Cloud.Body(
                 "status", "FAIL");
             string token = "";
             try {

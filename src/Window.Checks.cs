@@ -31,7 +31,7 @@ public int VerifySettingsDesign()
 {
     int originalParallelCount = maxParallelFiles;
     string originalPath = settingsFolderEntry.Text;
-    string longPath = "D:\\" + string.Join("\\", System.Linq.Enumerable.Repeat("课程目录有很长的名称", 35).ToArray());
+    string longPath = "D:\\" + string.Join("\\", Enumerable.Repeat("课程目录有很长的名称", 35).ToArray());
     Switch(2);
     try
     {
@@ -190,7 +190,7 @@ int VerifyStability()
     }
     assertions++;
 
-    queue.AddRange(System.Linq.Enumerable.Range(1, 20000).Select(value => new QueueJob
+    queue.AddRange(Enumerable.Range(1, 20000).Select(value => new QueueJob
     {
         Name = value.ToString(),
         Path = Path.Combine(Path.GetTempPath(), "yl-virtual-" + value),
