@@ -66,7 +66,7 @@ internal static class Cloud
         {
             var request = Body("file_ids", ids, "cursor", cursor, "plan_token", planToken);
             var result = Api("card.space.plan", request, token, cancel, notice);
-            int total = System.Convert.ToInt32(result["total_files"]);
+            int total = Convert.ToInt32(result["total_files"]);
             if (total < 0 || total > 20000 || expectedTotal >= 0 && total != expectedTotal)
                 throw new Exception("下载清单已改变，请重新选择");
             expectedTotal = total;
@@ -76,7 +76,7 @@ internal static class Cloud
             foreach (var item in (System.Collections.IEnumerable)result["files"]) files.Add(Map(item));
             if (notice != null) notice("正在整理下载清单：" + files.Count + " / " + expectedTotal + " 个文件");
             if (!(bool)result["has_more"]) break;
-            int next = System.Convert.ToInt32(result["next_cursor"]);
+            int next = Convert.ToInt32(result["next_cursor"]);
             if (next <= cursor || next != files.Count) throw new Exception("下载分页未推进");
             cursor = next;
         }
@@ -149,7 +149,7 @@ internal static class Cloud
     {
         string[] units = { "B", "KB", "MB", "GB", "TB" };
         int i = 0;
-        for (; n >= 1024 && i < 4; n /= 1024, i++) { }
+        for (; n >= 1024 && i < units.Length - 1; n /= 1024, i++) { }
         return n.ToString("0.00") + " " + units[i];
     }
     public static string FileName(string name)

@@ -90,7 +90,7 @@ sealed partial class Window : Form {
         var side = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Navy, Margin = Padding.Empty }; root.Controls.Add(side, 0, 0);
         string[] names = { "我的空间", "下载任务", "设置" };
         var glyphs = new[] { DesktopGlyph.Folder, DesktopGlyph.Download, DesktopGlyph.Settings };
-        for (int i = 0; i < 3; i++) {
+        for (int i = 0; i < nav.Length; i++) {
             int index = i;
             nav[i] = new ActionButton { Text = names[i], Surface = Theme.Navy, LeadingIcon = glyphs[i] };
             nav[i].SetBounds(10, 16 + i * 44, 134, 40);

@@ -41,7 +41,7 @@ internal static class Brand {
         ImageList list = new ImageList { ImageSize = new Size(24, 34), ColorDepth = ColorDepth.Depth32Bit };
         string[] text = { "", "PDF", "VID", "FILE" };
         Color[] color = { Color.FromArgb(255, 196, 68), Color.FromArgb(227, 102, 111), Color.FromArgb(141, 116, 224), Color.FromArgb(84, 174, 175) };
-        for (int kind = 0; kind < 4; kind++) {
+        for (int kind = 0; kind < color.Length; kind++) {
             Bitmap bitmap = new Bitmap(24, 34);
             using (Graphics g = Graphics.FromImage(bitmap)) {
                 g.SmoothingMode = SmoothingMode.AntiAlias;
