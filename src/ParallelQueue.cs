@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+
 internal static class ParallelQueue
 {
     /// <summary>按并发位逐个补位，避免长文件拖住整批启动。</summary>
